@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+namespace HotUpdate
+{
+	public class AssetBundleInfo
+	{
+		public string vistName;
+		public string bundleName;
+		public string md5;
+		public bool valid;
+
+		public string content;
+
+		public List<string> dependencies;
+
+		public void AddDependence(string dep)
+		{
+			if (dependencies == null) {
+				dependencies = new List<string>();
+			}
+
+			dependencies.Add (dep);
+		}
+	}
+}
