@@ -1,5 +1,4 @@
 using UnityEngine;
-using DG.Tweening;
 
 /// <summary>
 /// Pulses the sprite's brightness between about 0.7 and 1.0 of its normal colour while running.

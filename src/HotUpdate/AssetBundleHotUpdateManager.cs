@@ -3,7 +3,6 @@ using XLua;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using MiniJSON;
 using UnityEngine;
 using System.Security.Cryptography;
 
