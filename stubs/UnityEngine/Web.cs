@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     internal static class WebFetch
     {
-        private static readonly HttpClient s_client = new HttpClient();
-
         /// <summary>Reads a file path or file:// URL, or sends an HTTP request through .NET's default proxy.</summary>
         public static byte[] Fetch(string url, string method, byte[] body, Dictionary<string, string> headers, out string error, out long code)
         {
@@ -24,7 +22,9 @@ namespace UnityEngine
                     foreach (var h in headers)
                         if (!request.Headers.TryAddWithoutValidation(h.Key, h.Value) && request.Content != null)
                             request.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
-                    using (var response = s_client.Send(request))
+                    // A client per request picks up HttpClient.DefaultProxy as it is now.
+                    using (var client = new HttpClient())
+                    using (var response = client.Send(request))
                     {
                         code = (long)response.StatusCode;
                         var data = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();

@@ -121,6 +121,7 @@ namespace XLua
                 if (binding.staticMethods.TryGetValue(key, out var method))
                     return DynValue.NewCallback((ctx, args) => binding.state.Call(method, args.GetArray()));
             }
+            if (key == "UnderlyingSystemType") return UserData.Create(type);
             var nested = type.GetNestedType(key);
             if (nested != null) return UserData.Create(new ClassRef(nested));
             if (key == null || Members.Hidden(type, key)) return DynValue.Nil;

@@ -31,6 +31,7 @@ namespace XLua
             m_state = new LuaState(this);
             m_script.Globals["CS"] = UserData.Create(new NamespaceRef(string.Empty));
             Global = new LuaTable(m_script.Globals);
+            m_script.DoString("function typeof(t) return t.UnderlyingSystemType end");
         }
 
         public LuaTable Global { get; }
@@ -169,6 +170,10 @@ namespace XLua
         {
             if (s_setup) return;
             s_setup = true;
+            // MoonSharp takes the UnityEngine stand-in for the engine and would look for the engine's asset loader.
+            var detector = typeof(Script).Assembly.GetType("MoonSharp.Interpreter.Platforms.PlatformAutoDetector");
+            detector.GetMethod("AutoDetectPlatformFlags", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+            detector.GetProperty("IsRunningOnUnity").SetValue(null, false);
             UserData.RegistrationPolicy = new Policy();
             var conv = Script.GlobalOptions.CustomConverters;
             conv.SetScriptToClrCustomConversion(DataType.Table, typeof(LuaTable), v => new LuaTable(v.Table));
@@ -211,7 +216,6 @@ namespace XLua
                 case LuaTable t: return DynValue.NewTable(t.m_table);
                 case LuaFunction f: return f.m_function;
                 case Enum e: return DynValue.NewNumber(Convert.ToDouble(e));
-                case Type type: return UserData.Create(new ClassRef(type));
                 case Delegate d: return DynValue.FromObject(script, d);
             }
             if (value.GetType().IsPrimitive || value is decimal) return DynValue.NewNumber(Convert.ToDouble(value));

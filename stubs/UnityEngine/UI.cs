@@ -1,0 +1,197 @@
+// Stand-in for UnityEngine.UI: graphics (Text with a word-wrapping TextGenerator, Image), Button, Toggle, Slider, Dropdown, ScrollRect.
+using System.Collections.Generic;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public struct UILineInfo
+    {
+        public int startCharIdx;
+        public float height;
+        public float topY;
+    }
+
+    public struct TextGenerationSettings
+    {
+        public Vector2 generationExtents;
+        public int fontSize;
+        public bool horizontalOverflow;
+    }
+
+    /// <summary>Lays text out in lines: every character is half the font size wide, and lines wrap at word boundaries.</summary>
+    public class TextGenerator
+    {
+        private readonly List<UILineInfo> m_lines = new List<UILineInfo>();
+
+        public IList<UILineInfo> lines { get { return m_lines; } }
+        public int lineCount { get { return m_lines.Count; } }
+
+        public bool Populate(string str, TextGenerationSettings settings)
+        {
+            m_lines.Clear();
+            float charWidth = settings.fontSize * 0.5f, width = settings.generationExtents.x;
+            int start = 0;
+            while (true)
+            {
+                m_lines.Add(new UILineInfo { startCharIdx = start, height = settings.fontSize, topY = -m_lines.Count * settings.fontSize });
+                int end = start, lastSpace = -1;
+                while (end < str.Length && str[end] != '\n')
+                {
+                    if (str[end] == ' ') lastSpace = end;
+                    else if (!settings.horizontalOverflow && (end - start + 1) * charWidth > width && end > start) break;
+                    end++;
+                }
+                if (end >= str.Length) return true;
+                if (str[end] == '\n') start = end + 1;
+                else start = lastSpace >= 0 ? lastSpace + 1 : end;
+            }
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Graphic : UIBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+
+        public RectTransform rectTransform
+        {
+            get { return (RectTransform)gameObject.AddComponent(typeof(RectTransform)); }
+        }
+    }
+
+    public class Text : Graphic
+    {
+        public virtual string text { get; set; } = string.Empty;
+        public bool supportRichText { get; set; } = true;
+        public int fontSize { get; set; } = 14;
+        public Font font { get; set; }
+
+        public TextGenerationSettings GetGenerationSettings(Vector2 extents)
+        {
+            return new TextGenerationSettings { generationExtents = extents, fontSize = fontSize };
+        }
+    }
+
+    public class Image : Graphic
+    {
+        public Sprite sprite { get; set; }
+        public Sprite overrideSprite { get; set; }
+    }
+
+    public class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+    }
+
+    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+
+        public ButtonClickedEvent onClick { get; private set; } = new ButtonClickedEvent();
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (interactable) onClick.Invoke();
+        }
+
+        public void OnSubmit(BaseEventData eventData)
+        {
+            if (interactable) onClick.Invoke();
+        }
+    }
+
+    public class Toggle : Selectable, IPointerClickHandler
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+
+        private bool m_isOn;
+
+        public ToggleEvent onValueChanged { get; private set; } = new ToggleEvent();
+
+        public bool isOn
+        {
+            get { return m_isOn; }
+            set
+            {
+                if (m_isOn == value) return;
+                m_isOn = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (interactable) isOn = !isOn;
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        public class SliderEvent : UnityEvent<float> { }
+
+        private float m_value;
+
+        public SliderEvent onValueChanged { get; private set; } = new SliderEvent();
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1;
+
+        public float value
+        {
+            get { return m_value; }
+            set
+            {
+                var v = Mathf.Clamp(value, minValue, maxValue);
+                if (m_value == v) return;
+                m_value = v;
+                onValueChanged.Invoke(v);
+            }
+        }
+    }
+
+    public class Dropdown : Selectable
+    {
+        public class DropdownEvent : UnityEvent<int> { }
+
+        private int m_value;
+
+        public DropdownEvent onValueChanged { get; private set; } = new DropdownEvent();
+
+        public int value
+        {
+            get { return m_value; }
+            set
+            {
+                if (m_value == value) return;
+                m_value = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+    }
+
+    /// <summary>Dragging moves the content along the enabled axes and reports the new position.</summary>
+    public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
+    {
+        public class ScrollRectEvent : UnityEvent<Vector2> { }
+
+        public RectTransform content;
+        public bool vertical { get; set; } = true;
+        public bool horizontal { get; set; } = true;
+        public ScrollRectEvent onValueChanged { get; private set; } = new ScrollRectEvent();
+
+        public void OnBeginDrag(PointerEventData eventData) { }
+
+        public void OnDrag(PointerEventData eventData)
+        {
+            if (content == null) return;
+            var d = eventData.delta;
+            content.anchoredPosition += new Vector2(horizontal ? d.x : 0, vertical ? d.y : 0);
+            onValueChanged.Invoke(content.anchoredPosition);
+        }
+
+        public void OnEndDrag(PointerEventData eventData) { }
+    }
+}
