@@ -48,12 +48,12 @@ public class AnimationHelperChef : MonoBehaviour {
     }
 
     /// <summary>
-    /// Branches on the GameObject name, not on param. Only "selected" and "make_food_before" chain
-    /// to another clip.
+    /// Branches on the finished clip that the animation event reports. Only "selected" and
+    /// "make_food_before" chain to another clip.
     /// </summary>
     public void OnAnimationPlayFinish(string param)
     {
-        if(this.name == "selected")
+        if(param == "selected")
         {
             if(this.State == STATE_COOKING)
             {
@@ -63,13 +63,13 @@ public class AnimationHelperChef : MonoBehaviour {
             {
                 Play("idle");
             }
-        }else if(this.name == "make_food")
+        }else if(param == "make_food")
         {
             
-        }else if(this.name == "idle")
+        }else if(param == "idle")
         {
             
-        }else if(this.name == "make_food_before")
+        }else if(param == "make_food_before")
         {
             Play("make_food");
         }
