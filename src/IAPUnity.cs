@@ -182,7 +182,7 @@ public class IAPUnity : MonoBehaviour, IStoreListener, IAPInterface
         }
         
         //增加购买调用事件
-        OnPurchaseEvent(i.definition.id, (int) p, 1, string.Empty, string.Empty);
+        OnPurchaseEvent(i.definition.id, reason, 1, string.Empty, string.Empty);
     }
 
     public void Buy(string key)
