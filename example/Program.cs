@@ -11,7 +11,6 @@ public static class Program
 {
     public static void Main(string[] args)
     {
-        if (args.Length == 1) { Scratch.Run(); return; }
         if (args.Length == 2 && args[0] == "encrypt")
         {
             LuaCrypt.CrypyLua(args[1]);

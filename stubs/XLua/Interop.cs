@@ -1,5 +1,4 @@
-// Stand-in for xLua's C# binding: the CS global, reflection access with [BlackList] members hidden, and the
-// generated wrappers' calls (LuaDLL.Lua, ObjectTranslator, Utils) over a simulated Lua stack on MoonSharp.
+// Stand-in for xLua's C# binding on MoonSharp: the CS global, [BlackList] hiding, and the generated wrappers' calls (LuaDLL.Lua, ObjectTranslator, Utils).
 using System;
 using System.Collections.Generic;
 using System.Linq;
