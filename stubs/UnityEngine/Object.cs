@@ -226,10 +226,18 @@ namespace UnityEngine
 
         private static void Remap(Component c, Dictionary<Object, Object> map)
         {
+            var fresh = c.GetType().Assembly == typeof(Object).Assembly ? null : Activator.CreateInstance(c.GetType(), true);
             for (var type = c.GetType(); type != null && type != typeof(Component); type = type.BaseType)
             {
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+                    // As in the engine, a script's unserialized fields (private, delegates, dictionaries) start fresh in the copy.
+                    if (fresh != null && type.Assembly != typeof(Object).Assembly && (!f.IsPublic && !f.IsDefined(typeof(SerializeField))
+                        || typeof(Delegate).IsAssignableFrom(f.FieldType) || typeof(IDictionary).IsAssignableFrom(f.FieldType)))
+                    {
+                        f.SetValue(c, f.GetValue(fresh));
+                        continue;
+                    }
                     var value = f.GetValue(c);
                     if (value is Object o && map.TryGetValue(o, out var mapped)) f.SetValue(c, mapped);
                     else if (value is IList list && !(value is Array) && f.FieldType.IsGenericType)
