@@ -26,8 +26,6 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-        public bool used { get; private set; }
-        public void Use() { used = true; }
     }
 
     public class PointerEventData : BaseEventData
@@ -36,19 +34,14 @@ namespace UnityEngine.EventSystems
 
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public bool dragging { get; set; }
+        internal GameObject pointerPress, pointerDrag;
+        internal bool dragging;
     }
 
     public struct RaycastResult
     {
         public GameObject gameObject;
-        public int index;
-        public Vector2 screenPosition;
     }
 
     public static class ExecuteEvents
@@ -59,9 +52,9 @@ namespace UnityEngine.EventSystems
         public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, e) => h.OnPointerUp((PointerEventData)e);
         public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, e) => h.OnPointerClick((PointerEventData)e);
         public static readonly EventFunction<ISubmitHandler> submitHandler = (h, e) => h.OnSubmit(e);
-        public static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, e) => h.OnBeginDrag((PointerEventData)e);
-        public static readonly EventFunction<IDragHandler> dragHandler = (h, e) => h.OnDrag((PointerEventData)e);
-        public static readonly EventFunction<IEndDragHandler> endDragHandler = (h, e) => h.OnEndDrag((PointerEventData)e);
+        internal static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, e) => h.OnBeginDrag((PointerEventData)e);
+        internal static readonly EventFunction<IDragHandler> dragHandler = (h, e) => h.OnDrag((PointerEventData)e);
+        internal static readonly EventFunction<IEndDragHandler> endDragHandler = (h, e) => h.OnEndDrag((PointerEventData)e);
 
         /// <summary>Calls the function on each active, enabled component of the target that handles T.</summary>
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -73,14 +66,14 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>The first object from the target up its parents that handles T.</summary>
-        public static GameObject GetEventHandler<T>(GameObject target) where T : IEventSystemHandler
+        internal static GameObject GetEventHandler<T>(GameObject target) where T : IEventSystemHandler
         {
             for (var t = target ? target.transform : null; t != null; t = t.parent)
                 if (t.gameObject.GetComponents<T>().Any(h => !(h is Behaviour b) || b.enabled)) return t.gameObject;
             return null;
         }
 
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
+        internal static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
         {
             var handler = GetEventHandler<T>(root);
             Execute(handler, eventData, callbackFunction);
@@ -119,8 +112,7 @@ namespace UnityEngine.EventSystems
                 foreach (var g in root.GetComponentsInChildren<UI.Graphic>())
                     if (g.enabled && g.raycastTarget && ScreenRect(g.rectTransform).Contains(eventData.position)) hits.Add(g.gameObject);
             hits.Reverse();
-            for (int i = 0; i < hits.Count; i++)
-                raycastResults.Add(new RaycastResult { gameObject = hits[i], index = i, screenPosition = eventData.position });
+            foreach (var hit in hits) raycastResults.Add(new RaycastResult { gameObject = hit });
         }
 
         private static Rect ScreenRect(RectTransform rt)
@@ -137,8 +129,8 @@ namespace UnityEngine.EventSystems
             var position = (Vector2)Input.mousePosition;
             if (Input.GetMouseButtonDown(0))
             {
-                var data = new PointerEventData(this) { position = position, pressPosition = position };
-                data.pointerCurrentRaycast = data.pointerPressRaycast = Hit(data);
+                var data = new PointerEventData(this) { position = position };
+                data.pointerCurrentRaycast = Hit(data);
                 data.pointerPress = ExecuteEvents.ExecuteHierarchy(data.pointerCurrentRaycast.gameObject, data, ExecuteEvents.pointerDownHandler)
                                     ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(data.pointerCurrentRaycast.gameObject);
                 data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(data.pointerCurrentRaycast.gameObject);

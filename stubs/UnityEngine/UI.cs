@@ -8,15 +8,12 @@ namespace UnityEngine
     public struct UILineInfo
     {
         public int startCharIdx;
-        public float height;
-        public float topY;
     }
 
     public struct TextGenerationSettings
     {
         public Vector2 generationExtents;
         public int fontSize;
-        public bool horizontalOverflow;
     }
 
     /// <summary>Lays text out in lines: every character is half the font size wide, and lines wrap at word boundaries.</summary>
@@ -25,7 +22,6 @@ namespace UnityEngine
         private readonly List<UILineInfo> m_lines = new List<UILineInfo>();
 
         public IList<UILineInfo> lines { get { return m_lines; } }
-        public int lineCount { get { return m_lines.Count; } }
 
         public bool Populate(string str, TextGenerationSettings settings)
         {
@@ -34,12 +30,12 @@ namespace UnityEngine
             int start = 0;
             while (true)
             {
-                m_lines.Add(new UILineInfo { startCharIdx = start, height = settings.fontSize, topY = -m_lines.Count * settings.fontSize });
+                m_lines.Add(new UILineInfo { startCharIdx = start });
                 int end = start, lastSpace = -1;
                 while (end < str.Length && str[end] != '\n')
                 {
                     if (str[end] == ' ') lastSpace = end;
-                    else if (!settings.horizontalOverflow && (end - start + 1) * charWidth > width && end > start) break;
+                    else if ((end - start + 1) * charWidth > width && end > start) break;
                     end++;
                 }
                 if (end >= str.Length) return true;
@@ -52,23 +48,18 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public class Graphic : UIBehaviour
     {
-        public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-
-        public RectTransform rectTransform
-        {
-            get { return (RectTransform)gameObject.AddComponent(typeof(RectTransform)); }
-        }
+        public RectTransform rectTransform { get { return (RectTransform)transform; } }
     }
 
     public class Text : Graphic
     {
-        public virtual string text { get; set; } = string.Empty;
+        public string text { get; set; } = string.Empty;
         public bool supportRichText { get; set; } = true;
         public int fontSize { get; set; } = 14;
-        public Font font { get; set; }
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents)
         {
@@ -78,14 +69,10 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public Sprite sprite { get; set; }
         public Sprite overrideSprite { get; set; }
     }
 
-    public class Selectable : UIBehaviour
-    {
-        public bool interactable { get; set; } = true;
-    }
+    public class Selectable : UIBehaviour { }
 
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler
     {
@@ -93,15 +80,9 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick { get; private set; } = new ButtonClickedEvent();
 
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (interactable) onClick.Invoke();
-        }
+        public void OnPointerClick(PointerEventData eventData) { onClick.Invoke(); }
 
-        public void OnSubmit(BaseEventData eventData)
-        {
-            if (interactable) onClick.Invoke();
-        }
+        public void OnSubmit(BaseEventData eventData) { onClick.Invoke(); }
     }
 
     public class Toggle : Selectable, IPointerClickHandler
@@ -123,10 +104,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (interactable) isOn = !isOn;
-        }
+        public void OnPointerClick(PointerEventData eventData) { isOn = !isOn; }
     }
 
     public class Slider : Selectable
@@ -136,18 +114,15 @@ namespace UnityEngine.UI
         private float m_value;
 
         public SliderEvent onValueChanged { get; private set; } = new SliderEvent();
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1;
 
         public float value
         {
             get { return m_value; }
             set
             {
-                var v = Mathf.Clamp(value, minValue, maxValue);
-                if (m_value == v) return;
-                m_value = v;
-                onValueChanged.Invoke(v);
+                if (m_value == value) return;
+                m_value = value;
+                onValueChanged.Invoke(value);
             }
         }
     }
@@ -172,7 +147,8 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>Dragging moves the content along the enabled axes and reports the new position.</summary>
+    /// <summary>Dragging moves the content (its top-left at the view's) along the enabled axes, clamped so it covers the
+    /// view, and reports the normalized position (x 0 at the left, y 1 at the top).</summary>
     public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -187,9 +163,14 @@ namespace UnityEngine.UI
         public void OnDrag(PointerEventData eventData)
         {
             if (content == null) return;
-            var d = eventData.delta;
-            content.anchoredPosition += new Vector2(horizontal ? d.x : 0, vertical ? d.y : 0);
-            onValueChanged.Invoke(content.anchoredPosition);
+            var view = ((RectTransform)transform).rect.size;
+            float rangeX = Mathf.Max(0, content.rect.width - view.x), rangeY = Mathf.Max(0, content.rect.height - view.y);
+            var p = content.anchoredPosition + eventData.delta;
+            var x = horizontal ? Mathf.Clamp(p.x, -rangeX, 0) : content.anchoredPosition.x;
+            var y = vertical ? Mathf.Clamp(p.y, 0, rangeY) : content.anchoredPosition.y;
+            if (new Vector2(x, y) == content.anchoredPosition) return;
+            content.anchoredPosition = new Vector2(x, y);
+            onValueChanged.Invoke(new Vector2(rangeX > 0 ? -x / rangeX : 0, rangeY > 0 ? 1 - y / rangeY : 1));
         }
 
         public void OnEndDrag(PointerEventData eventData) { }
