@@ -25,25 +25,14 @@ public class UiTests
     {
         var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(types).ToArray());
         if (parent) go.transform.SetParent(parent.transform, false);
-        var rt = (RectTransform)go.transform;
-        rt.anchoredPosition = new Vector2(x, y);
-        rt.sizeDelta = new Vector2(w, h);
+        ((RectTransform)go.transform).anchoredPosition = new Vector2(x, y);
+        ((RectTransform)go.transform).sizeDelta = new Vector2(w, h);
         return go;
     }
 
-    private static T Add<T>(GameObject go, Action<T> set) where T : Component
-    {
-        var c = go.AddComponent<T>();
-        set(c);
-        return c;
-    }
+    private static T Add<T>(GameObject go, Action<T> set) where T : Component { var c = go.AddComponent<T>(); set(c); return c; }
 
-    private static void Pointer(float x, float y, bool down)
-    {
-        Input.mousePosition = new Vector3(x, y);
-        Input.SetKey(KeyCode.Mouse0, down);
-        Engine.Frame(1f / 30);
-    }
+    private static void Pointer(float x, float y, bool down) { Input.mousePosition = new Vector3(x, y); Input.SetKey(KeyCode.Mouse0, down); TestGame.Frames(1); }
 
     private static void Click(float x, float y) { Pointer(x, y, true); Pointer(x, y, false); }
 
@@ -205,30 +194,24 @@ public class UiTests
     {
         var lua = Lua(ListLua + "function List.GetItemSize(item) return 150 end\n" +
                       "function List.GetItemPrefabName(item) return item.index % 2 == 0 and 'left' or 'right' end");
-        var (list, content) = List(lua, 2, "left", "right");
+        var (_, content) = List(lua, 2, "left", "right");
         lua.DoString("list:FillContent(5)");
 
         Assert.Equal(450, ((RectTransform)content.transform).sizeDelta.y);
         var rows = content.transform.Cast<Transform>().ToDictionary(t => Shown(t.Find("Name").gameObject),
             t => (t.name.Replace("(Clone)", ""), ((RectTransform)t).anchoredPosition));
-        Assert.Equal(("left", new Vector2(-50, 0)), rows["row0"]);
-        Assert.Equal(("right", new Vector2(50, 0)), rows["row1"]);
-        Assert.Equal(("left", new Vector2(-50, -150)), rows["row2"]);
-        Assert.Equal(("left", new Vector2(-50, -300)), rows["row4"]);
+        Assert.Equal(new[] { ("left", new Vector2(-50, 0)), ("right", new Vector2(50, 0)), ("left", new Vector2(-50, -150)), ("left", new Vector2(-50, -300)) },
+            new[] { rows["row0"], rows["row1"], rows["row2"], rows["row4"] });
     }
 
     [Fact]
     public void ListViewInsertAndRemoveShiftTheFollowingRows()
     {
         var lua = Lua(ListLua);
-        var (list, content) = List(lua);
-        lua.DoString("list:FillContent(3) list:Insert(1)");
-        Assert.Equal(new object[] { -200.0, 2.0, -300.0, 400.0 }, lua.DoString(
-            "local a, b = list:GetItemByIndex(2), list:GetItemByTag('tag2') return a.startPos, a.index, b.startPos, list.listContainer.sizeDelta.y"));
-
-        lua.DoString("list:RemoveAt(0)");
-        Assert.Equal(new object[] { 0.0, 0.0, -200.0, 300.0 }, lua.DoString(
-            "local a, b = list:GetItemByIndex(0), list:GetItemByTag('tag2') return a.startPos, a.index, b.startPos, list.listContainer.sizeDelta.y"));
+        List(lua);
+        const string probe = "local a, b = list:GetItemByIndex(i), list:GetItemByTag('tag2') return a.startPos, a.index, b.startPos, list.listContainer.sizeDelta.y";
+        Assert.Equal(new object[] { -200.0, 2.0, -300.0, 400.0 }, lua.DoString("list:FillContent(3) list:Insert(1) i = 2 " + probe));
+        Assert.Equal(new object[] { 0.0, 0.0, -200.0, 300.0 }, lua.DoString("list:RemoveAt(0) i = 0 " + probe));
     }
 
     [Fact]
