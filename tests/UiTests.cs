@@ -186,7 +186,7 @@ public class UiTests
         Assert.Empty(Rows(content));
         Assert.Equal("text:nothing", Shown(list.transform.Find("Tip(Clone)/Text").gameObject));
         lua.DoString("list:Clear(true) list:ClearPool()");
-        Assert.Empty(GameObject.Find("Global Pool").transform.Cast<Transform>().Where(t => t.gameObject));
+        Assert.Equal(0, GameObject.Find("Global Pool").transform.childCount);
     }
 
     [Fact]
