@@ -29,6 +29,13 @@ public class LuaBridgeTests
     }
 
     [Fact]
+    public void BootRunsTheShippedBootstrapThatReportsNetErrorWhenTheGateFails()
+    {
+        StartGame(string.Empty);
+        Assert.True(TestGame.Logged("LUA: check version:\tnetError"));
+    }
+
+    [Fact]
     public void EachFramePassesTheElapsedTimeToLuaUpdate()
     {
         var env = StartGame("function update(dt) add(string.format('%.2f', dt)) end");
