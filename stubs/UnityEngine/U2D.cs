@@ -16,8 +16,6 @@ namespace UnityEngine.U2D
             foreach (var pair in m_sprites) pair.Value.name = pair.Key;
         }
 
-        public int spriteCount { get { return m_sprites.Count; } }
-
         public Sprite GetSprite(string name)
         {
             return m_sprites.TryGetValue(name, out var sprite) ? sprite : null;

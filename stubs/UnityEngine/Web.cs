@@ -106,10 +106,7 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { this.data = data; }
     }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {
@@ -133,8 +130,6 @@ namespace UnityEngine.Networking
         public bool isDone { get; private set; }
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public bool isNetworkError { get { return error != null && responseCode == 0; } }
-        public bool isHttpError { get { return responseCode >= 400; } }
 
         public void SetRequestHeader(string name, string value) { m_headers[name] = value; }
 
@@ -145,7 +140,7 @@ namespace UnityEngine.Networking
             responseCode = code;
             if (downloadHandler != null) downloadHandler.data = data;
             isDone = true;
-            return new UnityWebRequestAsyncOperation { webRequest = this };
+            return new UnityWebRequestAsyncOperation();
         }
 
         public UnityWebRequestAsyncOperation Send() { return SendWebRequest(); }
