@@ -82,8 +82,7 @@ public class LuaBridgeTests
     {
         var env = StartGame("function OnNetworkMsg(msg, code, re) add(msg .. code .. tostring(re)) end");
         Assert.Equal(string.Empty, GameEngine.GetText("title"));
-        env.DoString("function GetText(k) return 'text of ' .. k end");
-        GameEngine.RegistAllEvent();
+        env.DoString("function GetText(k) return 'text of ' .. k end CS.GameEngine.RegistAllEvent()");
         Assert.Equal("text of title", GameEngine.GetText("title"));
         GameEngine.OnNetworkMsg("lost", 3, true);
         Assert.Equal("lost3true", LuaLog(env));
