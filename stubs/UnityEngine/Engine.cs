@@ -124,13 +124,7 @@ namespace UnityEngine
             return run.handle;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner) { s_coroutines.RemoveAll(r => r.owner == owner); }
-
         internal static void Invoke(MonoBehaviour target, string method, float delay) { s_invokes.Add((target, method, Time.time + delay)); }
-
-        internal static bool IsInvoking(MonoBehaviour target, string method) { return s_invokes.Any(i => i.target == target && (method == null || i.method == method)); }
-
-        internal static void CancelInvoke(MonoBehaviour target, string method) { s_invokes.RemoveAll(i => i.target == target && (method == null || i.method == method)); }
 
         private class CoroutineRun
         {
@@ -205,24 +199,18 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; } = true;
-        public float progress { get { return isDone ? 1 : 0; } }
     }
 
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) { return Engine.StartCoroutine(this, routine); }
-        public void StopAllCoroutines() { Engine.StopCoroutines(this); }
         public void Invoke(string methodName, float time) { Engine.Invoke(this, methodName, time); }
-        public bool IsInvoking(string methodName) { return Engine.IsInvoking(this, methodName); }
-        public void CancelInvoke(string methodName) { Engine.CancelInvoke(this, methodName); }
-        public void CancelInvoke() { Engine.CancelInvoke(this, null); }
         public static void print(object message) { Debug.Log(message); }
     }
 
     public static class Time
     {
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get { return deltaTime; } }
         public static float time { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
@@ -236,7 +224,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None = 0, Backspace = 8, Return = 13, Escape = 27, Space = 32, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325 }
+    public enum KeyCode { None = 0, Escape = 27, Mouse0 = 323 }
 
     /// <summary>Input state that the host sets before a frame; the Down and Up edges last one frame.</summary>
     public static class Input
@@ -252,10 +240,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_held.Contains(key) && !s_last.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return !s_held.Contains(key) && s_last.Contains(key); }
         public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
 
         internal static void EndFrame()
         {
@@ -267,17 +253,14 @@ namespace UnityEngine
     public static class SleepTimeout
     {
         public const int NeverSleep = -1;
-        public const int SystemSetting = -2;
     }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1280;
-        public static int height { get; set; } = 720;
-        public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+        public static int sleepTimeout { get; set; }
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxEditor = 16 }
 
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
@@ -293,7 +276,6 @@ namespace UnityEngine
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "restaurant-game");
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsEditor;
         public static string identifier { get; set; } = "com.example.game";
-        public static string version { get; set; } = "1.2.6";
 
         internal static void Log(string condition, string stackTrace, LogType type)
         {
@@ -306,7 +288,6 @@ namespace UnityEngine
         public static void Log(object message) { Write(message, LogType.Log); }
         public static void LogWarning(object message) { Write(message, LogType.Warning); }
         public static void LogError(object message) { Write(message, LogType.Error); }
-        public static void LogFormat(string format, params object[] args) { Write(string.Format(format, args), LogType.Log); }
         public static void LogException(Exception exception) { Write(exception, LogType.Exception); }
 
         private static void Write(object message, LogType type)

@@ -15,8 +15,6 @@ namespace UnityEngine
 
         public virtual string name { get; set; } = string.Empty;
 
-        public int GetInstanceID() { return m_id; }
-
         public override int GetHashCode() { return m_id; }
 
         public override bool Equals(object other) { return ReferenceEquals(this, other); }
@@ -49,9 +47,6 @@ namespace UnityEngine
             else obj.m_destroyed = true;
         }
 
-        public static void DestroyImmediate(Object obj) { Destroy(obj); }
-
-        public static void DontDestroyOnLoad(Object obj) { }
     }
 
     public sealed class GameObject : Object
@@ -78,8 +73,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return m_activeSelf; } }
         public bool activeInHierarchy { get { return m_activeSelf && !m_destroyed && !m_prefab && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
-        public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public static GameObject Find(string name)
         {
@@ -143,11 +136,6 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() { return m_components.OfType<T>().ToArray(); }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            return GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var result = new List<T>();
@@ -203,8 +191,6 @@ namespace UnityEngine
         private static GameObject CloneTree(GameObject original, Dictionary<Object, Object> map)
         {
             var copy = new GameObject(original.name);
-            copy.tag = original.tag;
-            copy.layer = original.layer;
             if (original.transform is RectTransform) copy.AddComponent(typeof(RectTransform));
             original.transform.CopyTo(copy.transform);
             map[original] = copy;
@@ -258,11 +244,9 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
-        public string tag { get { return gameObject.tag; } }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
         public void SendMessage(string methodName, object value = null) { gameObject.SendMessage(methodName, value); }
 
@@ -299,7 +283,6 @@ namespace UnityEngine
 
         public Transform parent { get { return m_parent; } set { SetParent(value); } }
         public int childCount { get { return m_children.Count; } }
-        public Transform root { get { return m_parent == null ? this : m_parent.root; } }
 
         public Vector3 lossyScale
         {
@@ -345,8 +328,6 @@ namespace UnityEngine
 
         public Transform GetChild(int index) { return m_children[index]; }
 
-        public int GetSiblingIndex() { return m_parent == null ? 0 : m_parent.m_children.IndexOf(this); }
-
         public Transform Find(string path)
         {
             Transform t = this;
@@ -383,8 +364,6 @@ namespace UnityEngine
         private Vector2 m_sizeDelta = new Vector2(100, 100);
 
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
 
         public Vector2 sizeDelta
         {
@@ -405,13 +384,6 @@ namespace UnityEngine
 
         public Rect rect { get { return new Rect(-pivot.x * m_sizeDelta.x, -pivot.y * m_sizeDelta.y, m_sizeDelta.x, m_sizeDelta.y); } }
 
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            sizeDelta = axis == Axis.Horizontal ? new Vector2(size, m_sizeDelta.y) : new Vector2(m_sizeDelta.x, size);
-        }
-
-        public enum Axis { Horizontal, Vertical }
-
         internal override void CopyTo(Transform other)
         {
             base.CopyTo(other);
@@ -419,8 +391,6 @@ namespace UnityEngine
             {
                 rt.m_sizeDelta = m_sizeDelta;
                 rt.pivot = pivot;
-                rt.anchorMin = anchorMin;
-                rt.anchorMax = anchorMax;
             }
         }
     }

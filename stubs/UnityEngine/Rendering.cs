@@ -19,7 +19,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public RenderTexture targetTexture { get; set; }
-        public float orthographicSize { get; set; } = 5;
     }
 
     public class Animator : Behaviour { }
@@ -58,8 +57,6 @@ namespace UnityEngine
         {
             get { return name != null && m_states.TryGetValue(name, out var s) ? s : null; }
         }
-
-        public bool isPlaying { get { return m_states.Values.Any(s => s.enabled); } }
 
         public void AddClip(AnimationClip clip, string newName)
         {

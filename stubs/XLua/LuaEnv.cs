@@ -55,8 +55,6 @@ namespace XLua
         /// <summary>MoonSharp keeps Lua values on the .NET heap, so collecting Lua garbage is a .NET collection.</summary>
         public void Tick() { GC.Collect(); }
 
-        public void FullGc() { GC.Collect(); }
-
         public void Dispose() { m_state.Dispose(); }
 
         // require asks the loaders added with AddLoader, in order, as xLua does.
