@@ -21,7 +21,7 @@ namespace UnityEngine.Advertisements
             get
             {
                 var p = Application.platform;
-                return p == RuntimePlatform.Android || p == RuntimePlatform.IPhonePlayer || p == RuntimePlatform.WindowsEditor || p == RuntimePlatform.OSXEditor || p == RuntimePlatform.LinuxEditor;
+                return p == RuntimePlatform.Android || p == RuntimePlatform.IPhonePlayer || p == RuntimePlatform.WindowsEditor || p == RuntimePlatform.OSXEditor;
             }
         }
 

@@ -85,66 +85,40 @@ namespace UnityEngine.UI
         public void OnSubmit(BaseEventData eventData) { onClick.Invoke(); }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler
+    /// <summary>A control that holds a value and reports each change to onValueChanged.</summary>
+    public class ValueControl<T> : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool> { }
+        private T m_value;
 
-        private bool m_isOn;
+        public UnityEvent<T> onValueChanged { get; private set; } = new UnityEvent<T>();
 
-        public ToggleEvent onValueChanged { get; private set; } = new ToggleEvent();
-
-        public bool isOn
+        protected T Value
         {
-            get { return m_isOn; }
+            get { return m_value; }
             set
             {
-                if (m_isOn == value) return;
-                m_isOn = value;
+                if (Equals(m_value, value)) return;
+                m_value = value;
                 onValueChanged.Invoke(value);
             }
         }
+    }
+
+    public class Toggle : ValueControl<bool>, IPointerClickHandler
+    {
+        public bool isOn { get { return Value; } set { Value = value; } }
 
         public void OnPointerClick(PointerEventData eventData) { isOn = !isOn; }
     }
 
-    public class Slider : Selectable
+    public class Slider : ValueControl<float>
     {
-        public class SliderEvent : UnityEvent<float> { }
-
-        private float m_value;
-
-        public SliderEvent onValueChanged { get; private set; } = new SliderEvent();
-
-        public float value
-        {
-            get { return m_value; }
-            set
-            {
-                if (m_value == value) return;
-                m_value = value;
-                onValueChanged.Invoke(value);
-            }
-        }
+        public float value { get { return Value; } set { Value = value; } }
     }
 
-    public class Dropdown : Selectable
+    public class Dropdown : ValueControl<int>
     {
-        public class DropdownEvent : UnityEvent<int> { }
-
-        private int m_value;
-
-        public DropdownEvent onValueChanged { get; private set; } = new DropdownEvent();
-
-        public int value
-        {
-            get { return m_value; }
-            set
-            {
-                if (m_value == value) return;
-                m_value = value;
-                onValueChanged.Invoke(value);
-            }
-        }
+        public int value { get { return Value; } set { Value = value; } }
     }
 
     /// <summary>Dragging moves the content (its top-left at the view's) along the enabled axes, clamped so it covers the
