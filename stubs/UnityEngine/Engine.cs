@@ -164,7 +164,6 @@ namespace UnityEngine
                 switch (current)
                 {
                     case Coroutine c: return () => c.done;
-                    case WaitForSeconds w: float until = Time.time + w.seconds; return () => Time.time >= until;
                     case CustomYieldInstruction y: return () => !y.keepWaiting;
                     case AsyncOperation op: return () => op.isDone && Time.frameCount > frame;
                     default: return () => Time.frameCount > frame;
@@ -181,12 +180,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {

@@ -197,18 +197,16 @@ namespace XLua
     }
 
     /// <summary>The IntPtr L of the wrappers: a handle on this object, whose stack holds the current call's values.</summary>
-    internal sealed class LuaState : IDisposable
+    internal sealed class LuaState
     {
         public readonly LuaEnv env;
         public readonly IntPtr handle;
         public List<object> stack = new List<object>();
-        private GCHandle m_gc;
 
         public LuaState(LuaEnv env)
         {
             this.env = env;
-            m_gc = GCHandle.Alloc(this);
-            handle = GCHandle.ToIntPtr(m_gc);
+            handle = GCHandle.ToIntPtr(GCHandle.Alloc(this));
             ObjectTranslatorPool.Instance.Add(this, new ObjectTranslator(this));
         }
 
@@ -235,12 +233,6 @@ namespace XLua
             }
             finally { stack = saved; }
         }
-
-        public void Dispose()
-        {
-            ObjectTranslatorPool.Instance.Remove(this);
-            if (m_gc.IsAllocated) m_gc.Free();
-        }
     }
 
     public class ObjectTranslatorPool
@@ -254,12 +246,6 @@ namespace XLua
         {
             m_byState[state.handle] = translator;
             m_byScript[state.env.m_script] = translator;
-        }
-
-        internal void Remove(LuaState state)
-        {
-            m_byState.Remove(state.handle);
-            m_byScript.Remove(state.env.m_script);
         }
 
         public ObjectTranslator Find(IntPtr L) { return m_byState[L]; }

@@ -14,7 +14,7 @@ namespace XLua
         public LuaException(string message, Exception inner = null) : base(message, inner) { }
     }
 
-    public class LuaEnv : IDisposable
+    public class LuaEnv
     {
         public delegate byte[] CustomLoader(ref string filepath);
 
@@ -47,15 +47,8 @@ namespace XLua
             });
         }
 
-        public object[] DoString(byte[] chunk, string chunkName = "chunk", LuaTable env = null)
-        {
-            return DoString(Encoding.UTF8.GetString(chunk), chunkName, env);
-        }
-
         /// <summary>MoonSharp keeps Lua values on the .NET heap, so collecting Lua garbage is a .NET collection.</summary>
         public void Tick() { GC.Collect(); }
-
-        public void Dispose() { m_state.Dispose(); }
 
         // require asks the loaders added with AddLoader, in order, as xLua does.
         private class Loader : ScriptLoaderBase
@@ -116,8 +109,6 @@ namespace XLua
                 action((TKey)Bridge.FromLua(pair.Key, typeof(TKey)), (TValue)Bridge.FromLua(pair.Value, typeof(TValue)));
             }
         }
-
-        public int Length { get { return m_table.Length; } }
 
         public override bool Equals(object obj) { return obj is LuaTable t && t.m_table == m_table; }
         public override int GetHashCode() { return m_table.GetHashCode(); }
