@@ -264,12 +264,11 @@ public class UiTests
     }
 
     [Fact]
-    public void ArabicFixerShapesByJoiningClassAndKeepsLatinAndDigitRunsInReadingOrder()
+    public void FixPersianJoinsLettersAndKeepsLatinAndDigitRunsInReadingOrder()
     {
-        // beh-fatha-seen-meem: initial, medial, final; tashkeel stays with its letter or goes; digits become Hindu.
-        Assert.Equal("\uFEE2\uFEB4\uFE91\u064E", ArabicSupport.ArabicFixer.Fix("بَسم", true, false));
-        Assert.Equal("(12 ab) \uFEE2\uFEB4\uFE91", ArabicSupport.ArabicFixer.Fix("بَسم (12 ab)", false, false));
-        Assert.Equal("\u0661\u0662 \uFEFC\uFEDF\nab", ArabicSupport.ArabicFixer.Fix("للا 12\nab", false, true));
+        // beh-fatha-seen-meem: initial, medial, final forms, the tashkeel dropped; digits become Hindu when asked.
+        Assert.Equal("(12 ab) \uFEE2\uFEB4\uFE91", "بَسم (12 ab)".FixPersian(false));
+        Assert.Equal("\u0661\u0662 \uFEFC\uFEDF\nab", "للا 12\nab".FixPersian(true));
     }
 
     private class Probe : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler, ISubmitHandler
