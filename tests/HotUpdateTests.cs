@@ -17,7 +17,7 @@ public class HotUpdateTests : IDisposable
     private const string Download = "http://download.game.example/Android/64/";
     private static readonly string AutoUpdate = Application.persistentDataPath + "/autoUpdate";
     private readonly LocalHttpServer m_server;
-    private readonly List<string> m_packageFiles = new List<string>();
+    private readonly Dictionary<string, byte[]> m_packageFiles = new Dictionary<string, byte[]>();
 
     public HotUpdateTests()
     {
@@ -30,7 +30,9 @@ public class HotUpdateTests : IDisposable
     public void Dispose()
     {
         m_server.Dispose();
-        foreach (var file in m_packageFiles) File.Delete(file);
+        foreach (var (file, shipped) in m_packageFiles)
+            if (shipped == null) File.Delete(file);
+            else File.WriteAllBytes(file, shipped);
         AssetBundleManager.ClearAll();
     }
 
@@ -56,11 +58,13 @@ public class HotUpdateTests : IDisposable
             "\",\"GooglePlay\":{\"resourceVersion\":" + version + ",\"minEngineVersion\":" + minEngine + "}}");
     }
 
+    /// <summary>Puts a file in the package, or takes it out (null); the shipped files come back after the test.</summary>
     private void Package(string name, object content)
     {
         var path = Path.Combine(Application.streamingAssetsPath, name);
-        m_packageFiles.Add(path);
-        File.WriteAllBytes(path, content as byte[] ?? Encoding.UTF8.GetBytes((string)content));
+        m_packageFiles.TryAdd(path, File.Exists(path) ? File.ReadAllBytes(path) : null);
+        if (content == null) File.Delete(path);
+        else File.WriteAllBytes(path, content as byte[] ?? Encoding.UTF8.GetBytes((string)content));
     }
 
     private static void Downloaded(string name, object content)
@@ -105,10 +109,27 @@ public class HotUpdateTests : IDisposable
     [InlineData(11, 0, true, true, "downLoadFile\t1\t1|netError")]
     public void EachStopStateReachesTheLuaCallback(int minEngine, int maintain, bool packageManifest, bool serverManifest, string states)
     {
-        if (packageManifest) Package("version.xml", Manifest(63, ("cfg.ab", Zip(("data.txt", "old")))));
+        Package("version.xml", packageManifest ? Manifest(63, ("cfg.ab", Zip(("data.txt", "old")))) : null);
         if (serverManifest) m_server.Map(Download + "version.xml", Manifest(64, ("cfg.ab", Zip(("data.txt", "new")))));
         Gate(minEngine, maintain);
         Assert.Equal(states, Boot());
+    }
+
+    [Fact]
+    public void TheShippedPackageTakesEveryBundleOfANewerServerAndALuaErrorEndsOnlyItsCheck()
+    {
+        byte[] a = Zip(("data.txt", "a")), b = Zip(("item.txt", "b"));
+        Gate();
+        m_server.Map(Download + "version.xml", Manifest(64, ("a.ab", a), ("b.ab", b)));
+        m_server.Map(Download + "a.ab", a);
+        m_server.Map(Download + "b.ab", b);
+        Assert.Equal("downLoadFile\t1\t2|downLoadFile\t2\t2|done", Boot());
+        Assert.Equal("b", Text("b/item"));
+
+        GameEngine.GetLuaEnv().DoString(@"CS.UnityEngine.GameObject.Find('GameEngine'):GetComponent(typeof(CS.GameEngine))
+            :BeginCheckVersion(function(state) if state == 'done' then error('failed after done') end end)");
+        TestGame.Frames(10);
+        Assert.True(TestGame.Logged("failed after done"));
     }
 
     [Fact]

@@ -121,6 +121,21 @@ public class LuaBridgeTests
     }
 
     [Fact]
+    public void CSharpExceptionsAreLuaErrorsAndLuaStringsAreUtf8Bytes()
+    {
+        var env = StartGame(@"
+            local ok, err = pcall(CS.Helper.md5file, '/no/such/file')
+            add(tostring(ok) .. ' ' .. tostring(err:find('md5file() fail', 1, true) ~= nil))
+            add(tostring(pcall(require, 'NoSuchModule')))
+            local s = 'آشپز آنا'
+            add(#s .. ' ' .. #CS.UnityEngine.GameObject(s).name .. ' ' .. s:upper():lower() .. ' ' .. ('Aa'):lower())");
+        Assert.Equal("false true;false;15 15 آشپز آنا aa", LuaLog(env));
+        Assert.Equal("آشپز", GameEngine.GetLuaEnv().DoString("return CS.UnityEngine.GameObject('آشپز').name")[0]);
+        Assert.Contains("md5file() fail", Assert.Throws<LuaException>(() => env.DoString("CS.Helper.md5file('/no/such/file')")).Message);
+        Assert.EndsWith("نه", Assert.Throws<LuaException>(() => env.DoString("error('نه')")).Message);
+    }
+
+    [Fact]
     public void BlackListedMembersAreHiddenFromLua()
     {
         var env = StartGame(string.Empty);

@@ -27,12 +27,13 @@ public class NetworkTests : IDisposable
                 N.NetMsg_createNewMessage(msg)
                 N.NetMsg_writeInt(msg, -7) N.NetMsg_writeUInt(msg, 4000000000) N.NetMsg_writeUShort(msg, 65535) N.NetMsg_writeShort(msg, -2)
                 N.NetMsg_writeString(msg, 'hello', 5) N.NetMsg_writeFloat(msg, 1.5) N.NetMsg_writeDouble(msg, 2.25) N.NetMsg_writeBoolean(msg, true)
+                local name = 'آشپز آنا' N.NetMsg_writeString(msg, name, #name)
                 N.NetMsg_sendMsg(msg)
             end
             function readAll()
                 N.NetMsg_loadMsg(msg)
                 local r = table.concat({N.NetMsg_readInt(msg), N.NetMsg_readUInt(msg), N.NetMsg_readUShort(msg), N.NetMsg_readShort(msg),
-                    N.readString(msg), N.NetMsg_readFloat(msg), N.NetMsg_readDouble(msg), tostring(N.NetMsg_readBoolean(msg))}, ' ')
+                    N.readString(msg), N.NetMsg_readFloat(msg), N.NetMsg_readDouble(msg), tostring(N.NetMsg_readBoolean(msg)), N.readString(msg)}, ' ')
                 N.NetMsg_releaseMsg(msg)
                 return r
             end");
@@ -76,7 +77,7 @@ public class NetworkTests : IDisposable
         Lua("sendAll() return true");
         Echo();
         Assert.True((bool)Lua("return pump()"));
-        Assert.Equal("-7 4000000000 65535 -2 hello 1.5 2.25 true", Lua("return readAll()"));
+        Assert.Equal("-7 4000000000 65535 -2 hello 1.5 2.25 true آشپز آنا", Lua("return readAll()"));
     }
 
     [Fact]
@@ -137,7 +138,7 @@ public class NetworkTests : IDisposable
         var frame = Echo();
         Assert.DoesNotContain("hello", System.Text.Encoding.ASCII.GetString(frame));
         Lua("pump() return true");
-        Assert.Equal("-7 4000000000 65535 -2 hello 1.5 2.25 true", Lua("return readAll()"));
+        Assert.Equal("-7 4000000000 65535 -2 hello 1.5 2.25 true آشپز آنا", Lua("return readAll()"));
     }
 
     public void Dispose()

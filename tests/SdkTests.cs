@@ -107,7 +107,7 @@ public class SdkTests : IDisposable
     }
 
     [Fact]
-    public void BazaarListsTheProductsAndBuysOnlyWhenPaid()
+    public void BazaarListsTheProductsAndBuysOnlyListedOnesWhenPaid()
     {
         new GameObject("bz").AddComponent<IAPBazaar>();
         Lua(@"iap = { OnInitSuccess = function(self) rec('init') end, OnStorePurchaseEvent = function(self, id, ev) rec(id, ev) end }
@@ -116,11 +116,13 @@ public class SdkTests : IDisposable
         Lua("info = {} bz:GetProductInfo('gems', info) bz:Buy('gems')");
         TestGame.Frames(1);
         BazaarIAB.paid = true;
+        Lua("bz:Buy('com.example.no_such')");
+        TestGame.Frames(1);
         Lua("bz:Buy('gems')");
         TestGame.Frames(1);
         Lua("bz:ConfirmPendingPurchase('gems')");
         TestGame.Frames(1);
-        Assert.Equal("init gems:2 gems:1", Got());
+        Assert.Equal("init gems:2 com.example.no_such:2 gems:1", Got());
         Assert.Equal("True", Lua("return info.isValid"));
         Assert.True(TestGame.Logged("consumePurchaseSucceededEvent"));
     }

@@ -43,6 +43,7 @@ namespace BazaarPlugin
         public static bool paid;
         private static bool s_inited;
         private static readonly Dictionary<string, BazaarPurchase> s_owned = new Dictionary<string, BazaarPurchase>();
+        private static readonly HashSet<string> s_inventory = new HashSet<string>();
 
         public static void init(string publicKey)
         {
@@ -59,16 +60,21 @@ namespace BazaarPlugin
             SdkCallbacks.Later(() =>
             {
                 if (!s_inited) IABEventManager.queryInventoryFailedEvent?.Invoke("billing is not initialized");
-                else IABEventManager.queryInventorySucceededEvent?.Invoke(s_owned.Values.ToList(), skus.Select(s => new BazaarSkuInfo { ProductId = s }).ToList());
+                else
+                {
+                    s_inventory.UnionWith(skus);
+                    IABEventManager.queryInventorySucceededEvent?.Invoke(s_owned.Values.ToList(), skus.Select(s => new BazaarSkuInfo { ProductId = s }).ToList());
+                }
             });
         }
 
-        /// <summary>A product bought and not consumed cannot be bought again.</summary>
+        /// <summary>Only a product of the inventory asked for can be bought; one bought and not consumed cannot be bought again.</summary>
         public static void purchaseProduct(string sku)
         {
             SdkCallbacks.Later(() =>
             {
                 if (!s_inited) IABEventManager.purchaseFailedEvent?.Invoke("billing is not initialized");
+                else if (!s_inventory.Contains(sku)) IABEventManager.purchaseFailedEvent?.Invoke("item unavailable: " + sku);
                 else if (s_owned.ContainsKey(sku)) IABEventManager.purchaseFailedEvent?.Invoke("item already owned: " + sku);
                 else if (!paid) IABEventManager.purchaseFailedEvent?.Invoke("payment declined");
                 else

@@ -142,13 +142,17 @@ namespace UnityEngine
             public bool Ready() { return m_wait == null || m_wait(); }
 
             // Advances to the next yield that waits, entering nested enumerators and leaving finished ones.
+            // An exception is logged and ends this coroutine, as the engine does.
             public void Step()
             {
                 m_wait = null;
                 while (m_stack.Count > 0)
                 {
                     var top = m_stack.Peek();
-                    if (!top.MoveNext()) { m_stack.Pop(); continue; }
+                    bool more;
+                    try { more = top.MoveNext(); }
+                    catch (Exception e) { Debug.LogException(e); m_stack.Clear(); break; }
+                    if (!more) { m_stack.Pop(); continue; }
                     var current = top.Current;
                     if (current is IEnumerator nested) { m_stack.Push(nested); continue; }
                     m_wait = WaitFor(current);

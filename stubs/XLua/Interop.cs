@@ -73,7 +73,7 @@ namespace XLua
                     return binding.state.Call(getter, new[] { UserData.Create(obj) });
             }
             if (Members.Hidden(Type, key)) return DynValue.Nil;
-            return m_inner.Index(script, obj, index, isDirectIndexing) ?? DynValue.Nil;
+            return Bridge.Guarded(Bridge.Guard(() => m_inner.Index(script, obj, index, isDirectIndexing))) ?? DynValue.Nil;
         }
 
         public bool SetIndex(Script script, object obj, DynValue index, DynValue value, bool isDirectIndexing)
@@ -88,7 +88,7 @@ namespace XLua
                 }
                 if (Members.Hidden(Type, index.String)) return false;
             }
-            return m_inner.SetIndex(script, obj, index, value, isDirectIndexing);
+            return Bridge.Guard(() => m_inner.SetIndex(script, obj, index, value, isDirectIndexing));
         }
 
         public string AsString(object obj) { return m_inner.AsString(obj); }
@@ -124,7 +124,7 @@ namespace XLua
             var nested = type.GetNestedType(key);
             if (nested != null) return UserData.Create(new ClassRef(nested));
             if (key == null || Members.Hidden(type, key)) return DynValue.Nil;
-            return Members.Standard(type).Index(script, null, index, isDirectIndexing) ?? DynValue.Nil;
+            return Bridge.Guarded(Bridge.Guard(() => Members.Standard(type).Index(script, null, index, isDirectIndexing))) ?? DynValue.Nil;
         }
 
         public bool SetIndex(Script script, object obj, DynValue index, DynValue value, bool isDirectIndexing)
@@ -137,7 +137,7 @@ namespace XLua
                 return true;
             }
             if (Members.Hidden(type, index.String)) return false;
-            return Members.Standard(type).SetIndex(script, null, index, value, isDirectIndexing);
+            return Bridge.Guard(() => Members.Standard(type).SetIndex(script, null, index, value, isDirectIndexing));
         }
 
         public string AsString(object obj) { return ((ClassRef)obj).type.FullName; }
@@ -150,7 +150,7 @@ namespace XLua
             if (binding != null && binding.creator != null)
                 return DynValue.NewCallback((ctx, args) => binding.state.Call(binding.creator, args.GetArray()));
             var ctor = Members.Standard(type).Index(script, null, DynValue.NewString("__new"), true);
-            return DynValue.NewCallback((ctx, args) => script.Call(ctor, args.GetArray(1)));
+            return DynValue.NewCallback((ctx, args) => Bridge.Guard(() => script.Call(ctor, args.GetArray(1))));
         }
 
         public bool IsTypeCompatible(Type type, object obj) { return type.IsInstanceOfType(obj); }
@@ -353,15 +353,15 @@ namespace XLua.LuaDLL
 
         public static void lua_pushboolean(IntPtr L, bool b) { XLua.LuaState.Of(L).stack.Add(DynValue.NewBoolean(b)); }
 
-        public static void lua_pushstring(IntPtr L, string str) { XLua.LuaState.Of(L).stack.Add(str == null ? DynValue.Nil : DynValue.NewString(str)); }
+        public static void lua_pushstring(IntPtr L, string str) { XLua.LuaState.Of(L).stack.Add(str == null ? DynValue.Nil : DynValue.NewString(XLua.Bridge.ToBytes(str))); }
 
         public static string lua_tostring(IntPtr L, int index)
         {
             var v = XLua.LuaState.Of(L).Value(index);
-            return v.Type == DataType.String || v.Type == DataType.Number ? v.CastToString() : null;
+            return v.Type == DataType.String || v.Type == DataType.Number ? XLua.Bridge.FromBytes(v.CastToString()) : null;
         }
 
         /// <summary>Raises a Lua error with the message; Lua's pcall catches it.</summary>
-        public static int luaL_error(IntPtr L, string message) { throw new ScriptRuntimeException(message); }
+        public static int luaL_error(IntPtr L, string message) { throw new ScriptRuntimeException(XLua.Bridge.ToBytes(message)); }
     }
 }

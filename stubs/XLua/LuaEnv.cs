@@ -26,12 +26,16 @@ namespace XLua
         {
             Bridge.Setup();
             m_script = new Script(CoreModules.Preset_Complete);
-            m_script.Options.DebugPrint = s => UnityEngine.Debug.Log("LUA: " + s);
+            m_script.Options.DebugPrint = s => UnityEngine.Debug.Log("LUA: " + Bridge.FromBytes(s));
             m_script.Options.ScriptLoader = new Loader(this);
             m_state = new LuaState(this);
             m_script.Globals["CS"] = UserData.Create(new NamespaceRef(string.Empty));
             Global = new LuaTable(m_script.Globals);
             m_script.DoString("function typeof(t) return t.UnderlyingSystemType end");
+            // Lua strings are bytes: case maps ASCII letters alone, as C's toupper and tolower do.
+            m_script.DoString("local gsub, char = string.gsub, string.char " +
+                "function string.upper(s) return (gsub(s, '[a-z]', function(c) return char(c:byte() - 32) end)) end " +
+                "function string.lower(s) return (gsub(s, '[A-Z]', function(c) return char(c:byte() + 32) end)) end");
         }
 
         public LuaTable Global { get; }
@@ -42,7 +46,7 @@ namespace XLua
         {
             return Bridge.Protect(() =>
             {
-                var result = m_script.DoString(chunk, env == null ? null : env.m_table, chunkName);
+                var result = m_script.DoString(Bridge.ToBytes(chunk), env == null ? null : env.m_table, chunkName);
                 return Bridge.Results(result);
             });
         }
@@ -63,7 +67,7 @@ namespace XLua
                 foreach (var loader in m_env.m_loaders)
                 {
                     var name = modname;
-                    var bytes = loader(ref name);
+                    var bytes = Bridge.Guard(() => loader(ref name));
                     if (bytes != null)
                     {
                         m_found["@" + name] = bytes;
@@ -75,7 +79,7 @@ namespace XLua
 
             public override object LoadFile(string file, Table globalContext)
             {
-                if (m_found.TryGetValue(file, out var bytes)) return Encoding.UTF8.GetString(bytes);
+                if (m_found.TryGetValue(file, out var bytes)) return Encoding.Latin1.GetString(bytes);
                 throw new ScriptRuntimeException("module '" + file + "' not found");
             }
 
@@ -148,7 +152,8 @@ namespace XLua
         public override int GetHashCode() { return m_function.GetHashCode(); }
     }
 
-    /// <summary>Converts values between C# and MoonSharp, both ways, as xLua's translator does.</summary>
+    /// <summary>Converts values between C# and MoonSharp, both ways, as xLua's translator does. Lua strings are bytes, as in
+    /// xLua: text enters Lua as its UTF-8 bytes, a char each, and leaves decoded.</summary>
     internal static class Bridge
     {
         private static bool s_setup;
@@ -172,6 +177,34 @@ namespace XLua
             conv.SetScriptToClrCustomConversion(DataType.Nil, typeof(LuaFunction), v => null);
             conv.SetClrToScriptCustomConversion(typeof(LuaTable), (s, o) => DynValue.NewTable(((LuaTable)o).m_table));
             conv.SetClrToScriptCustomConversion(typeof(LuaFunction), (s, o) => ((LuaFunction)o).m_function);
+            conv.SetScriptToClrCustomConversion(DataType.String, typeof(string), v => FromBytes(v.String));
+            conv.SetScriptToClrCustomConversion(DataType.String, typeof(object), v => FromBytes(v.String));
+            conv.SetClrToScriptCustomConversion(typeof(string), (s, o) => DynValue.NewString(ToBytes((string)o)));
+        }
+
+        public static string ToBytes(string s) { return s == null || Ascii.IsValid(s) ? s : Encoding.Latin1.GetString(Encoding.UTF8.GetBytes(s)); }
+
+        public static string FromBytes(string s) { return s == null || Ascii.IsValid(s) || s.Any(c => c > 255) ? s : Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(s)); }
+
+        /// <summary>A C# exception under Lua is a Lua error, as in xLua: pcall catches it, and uncaught it leaves as a LuaException.</summary>
+        public static T Guard<T>(Func<T> call)
+        {
+            try
+            {
+                return call();
+            }
+            catch (Exception e) when (!(e is InterpreterException))
+            {
+                throw new ScriptRuntimeException(ToBytes("c# exception:" + (e is System.Reflection.TargetInvocationException t ? t.InnerException : e)));
+            }
+        }
+
+        /// <summary>A C# method handed to Lua, its exceptions raised as Lua errors.</summary>
+        public static DynValue Guarded(DynValue v)
+        {
+            if (v == null || v.Type != DataType.ClrFunction) return v;
+            var call = v.Callback.ClrCallback;
+            return DynValue.NewCallback((ctx, args) => Guard(() => call(ctx, args)), v.Callback.Name);
         }
 
         public static T Protect<T>(Func<T> action)
@@ -182,7 +215,7 @@ namespace XLua
             }
             catch (InterpreterException e)
             {
-                throw new LuaException(e.DecoratedMessage ?? e.Message, e);
+                throw new LuaException(FromBytes(e.DecoratedMessage ?? e.Message), e);
             }
         }
 
@@ -200,12 +233,12 @@ namespace XLua
             {
                 case null: return DynValue.Nil;
                 case DynValue v: return v;
-                case string s: return DynValue.NewString(s);
+                case string s: return DynValue.NewString(ToBytes(s));
                 case bool b: return DynValue.NewBoolean(b);
                 case LuaTable t: return DynValue.NewTable(t.m_table);
                 case LuaFunction f: return f.m_function;
                 case Enum e: return DynValue.NewNumber(Convert.ToDouble(e));
-                case Delegate d: return DynValue.FromObject(script, d);
+                case Delegate d: return Guarded(DynValue.FromObject(script, d));
             }
             if (value.GetType().IsPrimitive || value is decimal) return DynValue.NewNumber(Convert.ToDouble(value));
             return UserData.Create(value);
@@ -256,7 +289,7 @@ namespace XLua
                     if (type == typeof(string)) return v.CastToString();
                     break;
                 case DataType.String:
-                    if (type == typeof(string) || type == typeof(object)) return v.String;
+                    if (type == typeof(string) || type == typeof(object)) return FromBytes(v.String);
                     if (IsNumber(type) && double.TryParse(v.String, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) return Convert.ChangeType(d, type);
                     break;
                 case DataType.Boolean:
