@@ -277,6 +277,7 @@ public class ListView : MonoBehaviour
     public void RemoveAt(int index)
     {
         if (index >= itemList.Count || index < 0) return;
+        OnItemLeave(itemList[index]);
         // Removed length includes spacing, matching how FillContent advances totalSize.
         var prevLen = Mathf.Abs(itemList[index].endPos - itemList[index].startPos) + spacing;
         //删除之后所有的大小差值
@@ -294,7 +295,6 @@ public class ListView : MonoBehaviour
             item.endPos = isVertical ? item.endPos + prevLen : item.endPos - prevLen;
             ShowItem(item);
         }
-        // The removed row's GameObject is not returned to the pool here.
         itemList.RemoveAt(index);
     }
 
@@ -308,11 +308,13 @@ public class ListView : MonoBehaviour
         item.index = index;
         item.prefabName = GetItemPrefabName(item);    //获取预制物名字
         item.tag = GetItemTag(item);            //获取tag
-        // The first row starts at offset, negated on the vertical axis; others start where the
-        // previous row ends.
-        item.startPos = index == 0 ? (isVertical ? -offset : offset) : itemList[index - 1].endPos;  //这个item的开始坐标为上一个item的结束坐标
+        // The first row starts at offset, negated on the vertical axis; others start a spacing
+        // after the previous row ends.
+        item.startPos = index == 0 ? (isVertical ? -offset : offset) : itemList[index - 1].endPos + (isVertical ? -spacing : spacing);
         var currentLen = GetItemSize(item);    //计算这个item的大小
         item.endPos = isVertical ? item.startPos - currentLen : item.startPos + currentLen;             //这个item的结束坐标为开始坐标向后移动这个item的大小
+        // Inserted length includes spacing, as RemoveAt and FillContent count it.
+        currentLen += spacing;
 
         itemList.Insert(index, item);
         ShowItem(item);
@@ -415,7 +417,7 @@ public class ListView : MonoBehaviour
         }
 
         SetContainerPos(pos);
-        ShowContentAt(pos);
+        ShowContentAt(isVertical ? pos : -pos);
 
         if (emptyTipTextPrefeb)
         {
@@ -439,9 +441,9 @@ public class ListView : MonoBehaviour
     //进入item
     private void OnItemEnter(ListItem item)
     {
-        if (item.go != null) return;
-
-        item.go = CreatePrefab(item.prefabName);
+        // A row already shown is only moved to its position; Lua enters new rows.
+        bool shown = item.go != null;
+        if (!shown) item.go = CreatePrefab(item.prefabName);
         var prefabSize = item.go.GetComponent<RectTransform>().rect;
         var rectSize = isVertical ? prefabSize.width : prefabSize.height;
         // Spreads the rowNum columns centred on the axis, e.g. rowNum 3 gives multipliers 1, 0, -1
@@ -452,7 +454,7 @@ public class ListView : MonoBehaviour
         rect.anchoredPosition = pos;
         rect.localScale = Vector3.one;
         item.go.SetActive(true);
-        CallLua<int>(item, "OnItemEnter");
+        if (!shown) CallLua<int>(item, "OnItemEnter");
     }
 
     //离开item
@@ -583,7 +585,7 @@ public class ListView : MonoBehaviour
         var pos = GetItemViewPosition(index);
 
         pos += isVertical ? -offset : offset;
-        ShowContentAt(pos);
+        ShowContentAt(isVertical ? pos : -pos);
         SetContainerPos(pos);
     }
 }

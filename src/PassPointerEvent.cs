@@ -19,8 +19,6 @@ public class PassPointerEvent : MonoBehaviour, IPointerClickHandler, IPointerDow
 
     public void OnPointerClick(PointerEventData eventData)
     {
-        // Click is passed as submit and then as click to each object under the pointer.
-        PassEvent(eventData, ExecuteEvents.submitHandler);
         PassEvent(eventData, ExecuteEvents.pointerClickHandler);
     }
     public void PassEvent<T>(PointerEventData data, ExecuteEvents.EventFunction<T> function)

@@ -120,8 +120,8 @@ public class UiTests
         Assert.Equal(2, TestGame.Log.Count(l => l.Contains("已经包含了导出名:item")));
     }
 
-    // A vertical list 300 high at (300, 300), its rows 100 high from a template whose exported "Name" text Lua fills.
-    private static (ListView list, GameObject content) List(LuaEnv lua, int rowNum = 1, params string[] templates)
+    // A vertical (or horizontal) list 200 wide and 300 high at (300, 300), its rows 100 high from a template whose exported "Name" text Lua fills.
+    private static (ListView list, GameObject content) List(LuaEnv lua, int rowNum = 1, bool horizontal = false, params string[] templates)
     {
         new GameObject("Global Pool");
         var go = UI("List", null, 300, 300, 200, 300, typeof(Image), typeof(ScrollRect));
@@ -131,7 +131,7 @@ public class UiTests
         UI("Text", tip, 0, 0, 100, 20, typeof(Text));
         var list = Add<ListView>(go, l =>
         {
-            l.layoutType = ListView.ListViewLayoutType.Vertical;
+            l.layoutType = horizontal ? ListView.ListViewLayoutType.Horizontal : ListView.ListViewLayoutType.Vertical;
             l.listContainer = (RectTransform)content.transform;
             l.rowNum = rowNum;
             l.emptyTipTextPrefeb = (RectTransform)tip.transform;
@@ -154,10 +154,10 @@ public class UiTests
         "function List.OnItemEnter(item) local t = {} item:Export(t) t.Name:GetComponent(typeof(CS.UnityEngine.UI.Text)).text = 'row' .. item.index log('enter', item.index) end\n" +
         "function List.OnItemLeave(item) log('leave', item.index) end function List.GetItemTag(item) return 'tag' .. item.index end\n";
 
-    private static string[] Rows(GameObject content)
+    private static string[] Rows(GameObject content, bool x = false)
     {
         return content.transform.Cast<Transform>().Where(t => t.gameObject.activeSelf)
-            .Select(t => Shown(t.Find("Name").gameObject) + "@" + (int)((RectTransform)t).anchoredPosition.y).OrderBy(s => s).ToArray();
+            .Select(t => Shown(t.Find("Name").gameObject) + "@" + (int)(x ? ((RectTransform)t).anchoredPosition.x : ((RectTransform)t).anchoredPosition.y)).OrderBy(s => s).ToArray();
     }
 
     [Fact]
@@ -194,7 +194,7 @@ public class UiTests
     {
         var lua = Lua(ListLua + "function List.GetItemSize(item) return 150 end\n" +
                       "function List.GetItemPrefabName(item) return item.index % 2 == 0 and 'left' or 'right' end");
-        var (_, content) = List(lua, 2, "left", "right");
+        var (_, content) = List(lua, 2, false, "left", "right");
         lua.DoString("list:FillContent(5)");
 
         Assert.Equal(450, ((RectTransform)content.transform).sizeDelta.y);
@@ -202,16 +202,32 @@ public class UiTests
             t => (t.name.Replace("(Clone)", ""), ((RectTransform)t).anchoredPosition));
         Assert.Equal(new[] { ("left", new Vector2(-50, 0)), ("right", new Vector2(50, 0)), ("left", new Vector2(-50, -150)), ("left", new Vector2(-50, -300)) },
             new[] { rows["row0"], rows["row1"], rows["row2"], rows["row4"] });
+
+        // The same rows side by side, 200 wide in view: moved to, then refilled where they stand.
+        var (_, line) = List(lua, 2, true, "left", "right");
+        var shown = new[] { "row2@150", "row3@150", "row4@300", "row5@300", "row6@450", "row7@450" };
+        lua.DoString("list:FillContent(9) list:MoveToItem(4)");
+        Assert.Equal(shown, Rows(line, true));
+        lua.DoString("list:FillContent(9, false)");
+        Assert.Equal(shown, Rows(line, true));
     }
 
     [Fact]
     public void ListViewInsertAndRemoveShiftTheFollowingRows()
     {
         var lua = Lua(ListLua);
-        List(lua);
+        var (list, content) = List(lua);
+        list.offset = 5;
+        list.spacing = 10;
         const string probe = "local a, b = list:GetItemByIndex(i), list:GetItemByTag('tag2') return a.startPos, a.index, b.startPos, list.listContainer.sizeDelta.y";
-        Assert.Equal(new object[] { -200.0, 2.0, -300.0, 400.0 }, lua.DoString("list:FillContent(3) list:Insert(1) i = 2 " + probe));
-        Assert.Equal(new object[] { 0.0, 0.0, -200.0, 300.0 }, lua.DoString("list:RemoveAt(0) i = 0 " + probe));
+        // Rows 100 high and 10 apart from 5: as FillContent(4) places them; shown rows move, the last leaves the view.
+        Assert.Equal(new object[] { -225.0, 2.0, -335.0, 445.0 }, lua.DoString("list:FillContent(3) list:Insert(1) i = 2 " + probe));
+        Assert.Equal(new[] { "row0@-5", "row1@-115", "row1@-225" }, Rows(content));
+        Assert.Equal(new object[] { -5.0, 0.0, -225.0, 335.0 }, lua.DoString("calls = {} list:RemoveAt(0) i = 0 " + probe));
+        Assert.Equal(new[] { "row1@-115", "row1@-5", "row2@-225" }, Rows(content));
+        Assert.Equal(new[] { "leave 0", "enter 2" }, Calls());
+        lua.DoString("list:Clear(true) list:ClearPool()");
+        Assert.Equal(0, content.transform.childCount);
     }
 
     [Fact]
@@ -257,10 +273,10 @@ public class UiTests
         // 14 px letters are 7 px wide: 8 fit in 60 px.
         var go = UI("Label", null, 0, 0, 60, 40, typeof(Text), typeof(PersianText));
         go.SetTextEx("<b>سلام</b> کتاب");
-        Assert.Equal(" \uFEE1\uFEFC\uFEB3\n\uFE8F\uFE8E\uFE98\uFEDB", Shown(go));
+        Assert.Equal(" \u0645\uFEFC\uFEB3\n\u0628\uFE8E\uFE98\uFEDB", Shown(go));
 
         ((RectTransform)go.transform).sizeDelta = new Vector2(200, 40);
-        Assert.Equal("\uFE8F\uFE8E\uFE98\uFEDB \uFEE1\uFEFC\uFEB3", Shown(go));
+        Assert.Equal("\u0628\uFE8E\uFE98\uFEDB \u0645\uFEFC\uFEB3", Shown(go));
     }
 
     [Fact]
@@ -268,6 +284,8 @@ public class UiTests
     {
         // beh-fatha-seen-meem: initial, medial, final forms, the tashkeel dropped; digits become Hindu when asked.
         Assert.Equal("(12 ab) \uFEE2\uFEB4\uFE91", "بَسم (12 ab)".FixPersian(false));
+        // A letter joining neither neighbour keeps its code point: the Persian kaf and yeh after alef stay themselves.
+        Assert.Equal("\u06A9\uFE8E\uFB58 \u06CC\uFE8E\uFB7C", "چای پاک".FixPersian(false));
         Assert.Equal("\u0661\u0662 \uFEFC\uFEDF\nab", "للا 12\nab".FixPersian(true));
     }
 
@@ -284,13 +302,16 @@ public class UiTests
     public void PassPointerEventPassesThePointerOnToTheObjectsBelow()
     {
         Lua("");
-        var below = UI("Below", null, 500, 500, 100, 100, typeof(Image)).AddComponent<Probe>();
+        var below = UI("Below", null, 500, 500, 100, 100, typeof(Image), typeof(Button)).AddComponent<Probe>();
+        int presses = 0;
+        below.GetComponent<Button>().onClick.AddListener(() => presses++);
         var top = UI("Top", null, 500, 500, 100, 100, typeof(Image), typeof(PassPointerEvent)).AddComponent<Probe>();
 
         Click(520, 480);
 
         Assert.Equal(new[] { "down", "up", "click" }, top.Got);
-        Assert.Equal(new[] { "down", "up", "submit", "click" }, below.Got);
+        Assert.Equal(new[] { "down", "up", "click" }, below.Got);
+        Assert.Equal(1, presses);
     }
 
     [Fact]

@@ -70,6 +70,7 @@ namespace ArabicSupport
         }
 
         // Logical-order shaping: every letter takes the form its joining neighbours call for; tashkeel does not break a join.
+        // A letter joining neither neighbour keeps its own code point.
         private static string Shape(string line, bool showTashkeel, bool useHinduNumbers)
         {
             var chars = line.Where(c => showTashkeel || !IsTashkeel(c)).ToList();
@@ -96,9 +97,8 @@ namespace ArabicSupport
                 {
                     bool joinNext = l.forms == 4 && Joins(next);
                     int form = l.forms == 2 ? (joinPrev ? 1 : 0) : (joinPrev ? (joinNext ? 3 : 1) : (joinNext ? 2 : 0));
-                    sb.Append((char)(l.first + form));
+                    sb.Append(form == 0 ? c : (char)(l.first + form));
                 }
-                else if (s_letters.TryGetValue(c, out l) && l.forms == 1) sb.Append(l.first);
                 else if (useHinduNumbers && c >= '0' && c <= '9') sb.Append((char)('\u0660' + c - '0'));
                 else sb.Append(c);
                 prev = c;
