@@ -73,7 +73,7 @@ namespace XLua
                     return binding.state.Call(getter, new[] { UserData.Create(obj) });
             }
             if (Members.Hidden(Type, key)) return DynValue.Nil;
-            return Bridge.Guarded(Bridge.Guard(() => m_inner.Index(script, obj, index, isDirectIndexing))) ?? DynValue.Nil;
+            return Bridge.Guarded(() => m_inner.Index(script, obj, index, isDirectIndexing)) ?? DynValue.Nil;
         }
 
         public bool SetIndex(Script script, object obj, DynValue index, DynValue value, bool isDirectIndexing)
@@ -124,7 +124,7 @@ namespace XLua
             var nested = type.GetNestedType(key);
             if (nested != null) return UserData.Create(new ClassRef(nested));
             if (key == null || Members.Hidden(type, key)) return DynValue.Nil;
-            return Bridge.Guarded(Bridge.Guard(() => Members.Standard(type).Index(script, null, index, isDirectIndexing))) ?? DynValue.Nil;
+            return Bridge.Guarded(() => Members.Standard(type).Index(script, null, index, isDirectIndexing)) ?? DynValue.Nil;
         }
 
         public bool SetIndex(Script script, object obj, DynValue index, DynValue value, bool isDirectIndexing)

@@ -199,9 +199,10 @@ namespace XLua
             }
         }
 
-        /// <summary>A C# method handed to Lua, its exceptions raised as Lua errors.</summary>
-        public static DynValue Guarded(DynValue v)
+        /// <summary>A C# value got for Lua under Guard; a method among them raises its exceptions as Lua errors too.</summary>
+        public static DynValue Guarded(Func<DynValue> get)
         {
+            var v = Guard(get);
             if (v == null || v.Type != DataType.ClrFunction) return v;
             var call = v.Callback.ClrCallback;
             return DynValue.NewCallback((ctx, args) => Guard(() => call(ctx, args)), v.Callback.Name);
@@ -238,7 +239,7 @@ namespace XLua
                 case LuaTable t: return DynValue.NewTable(t.m_table);
                 case LuaFunction f: return f.m_function;
                 case Enum e: return DynValue.NewNumber(Convert.ToDouble(e));
-                case Delegate d: return Guarded(DynValue.FromObject(script, d));
+                case Delegate d: return Guarded(() => DynValue.FromObject(script, d));
             }
             if (value.GetType().IsPrimitive || value is decimal) return DynValue.NewNumber(Convert.ToDouble(value));
             return UserData.Create(value);
