@@ -14,7 +14,7 @@ using T = HotUpdate.AssetBundleManager.ABRes_Type;
 /// <summary>Hot update, asset bundles and HTTP against a local server; the package's files are made in StreamingAssets and removed after.</summary>
 public class HotUpdateTests : IDisposable
 {
-    private const string Download = "http://download.game.example/Android/64/";
+    private const string Download = "https://download.game.example/Android/64/";
     private static readonly string AutoUpdate = Application.persistentDataPath + "/autoUpdate";
     private readonly LocalHttpServer m_server;
     private readonly Dictionary<string, byte[]> m_packageFiles = new Dictionary<string, byte[]>();
@@ -54,7 +54,7 @@ public class HotUpdateTests : IDisposable
 
     private void Gate(int minEngine = 11, int maintain = 0, string address = "", int version = 64)
     {
-        m_server.Map("http://download.game.example/version_new.json", "{\"maintenanceTimeStamp\":" + maintain + ",\"gameServerAddressV6\":\"" + address +
+        m_server.Map("https://download.game.example/version_new.json", "{\"maintenanceTimeStamp\":" + maintain + ",\"gameServerAddressV6\":\"" + address +
             "\",\"GooglePlay\":{\"resourceVersion\":" + version + ",\"minEngineVersion\":" + minEngine + "}}");
     }
 
@@ -84,16 +84,20 @@ public class HotUpdateTests : IDisposable
 
     private static string Text(string path) { return ((TextAsset)AssetBundleManager.LoadABObj(path, T.Res_Text)).text; }
 
-    [Fact]
-    public void UpdateDownloadsTheChangedBundleAndThenUsesIt()
+    [Theory]
+    [InlineData(RuntimePlatform.WindowsEditor, "Android")]
+    [InlineData(RuntimePlatform.OSXPlayer, "StandaloneOSX")]
+    public void UpdateDownloadsTheChangedBundleAndThenUsesIt(RuntimePlatform platform, string folder)
     {
+        Application.platform = platform;
+        string download = "https://download.game.example/" + folder + "/64/";
         byte[] oldCfg = Zip(("data.txt", "old")), newCfg = Zip(("data.txt", "new")), same = Zip(("item.txt", "package"));
         Package("version.xml", Manifest(63, ("cfg.ab", oldCfg), ("same.ab", same)));
         Package("cfg.ab", oldCfg);
         Package("same.ab", same);
         Gate(address: "10.0.0.7:9001");
-        m_server.Map(Download + "version.xml", Manifest(64, ("cfg.ab", newCfg), ("same.ab", same)));
-        m_server.Map(Download + "cfg.ab", newCfg);
+        m_server.Map(download + "version.xml", Manifest(64, ("cfg.ab", newCfg), ("same.ab", same)));
+        m_server.Map(download + "cfg.ab", newCfg);
         Assert.Equal("old", Text("cfg/data"));
 
         Assert.Equal("redirectServerAddress\t10.0.0.7\t9001|downLoadFile\t1\t1|done", Boot());
@@ -106,11 +110,11 @@ public class HotUpdateTests : IDisposable
     [InlineData(11, 1700000000, true, true, "serverMaintain\t1700000000")]
     [InlineData(11, 0, false, true, "localFileError")]
     [InlineData(11, 0, true, false, "netError")]
-    [InlineData(11, 0, true, true, "downLoadFile\t1\t1|netError")]
+    [InlineData(11, 0, true, true, "downLoadFile\t1\t2|netError")]
     public void EachStopStateReachesTheLuaCallback(int minEngine, int maintain, bool packageManifest, bool serverManifest, string states)
     {
         Package("version.xml", packageManifest ? Manifest(63, ("cfg.ab", Zip(("data.txt", "old")))) : null);
-        if (serverManifest) m_server.Map(Download + "version.xml", Manifest(64, ("cfg.ab", Zip(("data.txt", "new")))));
+        if (serverManifest) m_server.Map(Download + "version.xml", Manifest(64, ("cfg.ab", Zip(("data.txt", "new"))), ("more.ab", Zip(("m.txt", "new")))));
         Gate(minEngine, maintain);
         Assert.Equal(states, Boot());
     }

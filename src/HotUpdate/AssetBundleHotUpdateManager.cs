@@ -215,7 +215,7 @@ namespace HotUpdate
             // need download file list
             List<string>.Enumerator mIter = m_needDonwLoadList.GetEnumerator();
             int count = 0;
-            while (mIter.MoveNext())
+            while (!m_stop && mIter.MoveNext())
             {
                 count++;
                 if (m_callback != null)

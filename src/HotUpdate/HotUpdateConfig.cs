@@ -30,7 +30,7 @@ namespace HotUpdate
         public const int iOSAustraliaBuildNumber = 1;  //ios
         public const string iOSAustraliaVersionName = "1.0.0";
         
-        public const string remoteGateUrl = "http://download.game.example";
+        public const string remoteGateUrl = "https://download.game.example";
 
         /// <summary>
         /// 资源配置文件
@@ -94,7 +94,7 @@ namespace HotUpdate
             else if (Application.platform == RuntimePlatform.IPhonePlayer
                 || Application.platform == RuntimePlatform.OSXPlayer)
             {
-                streamingAssetPathUrl = "file:///" + Application.dataPath + "/Raw";
+                streamingAssetPathUrl = "file:///" + Application.streamingAssetsPath;
                 externalStorePathUrl = "file:///" + Application.persistentDataPath;
             }
 
@@ -238,12 +238,12 @@ namespace HotUpdate
             {
                 productUrl = HotUpdateConfig.remoteGateUrl + "/Android/" + info.GetResourceVersion();
             }
-            else if(Application.platform == RuntimePlatform.IPhonePlayer
-                || Application.platform == RuntimePlatform.OSXPlayer) 
+            else if(Application.platform == RuntimePlatform.IPhonePlayer) 
             {
                 productUrl = HotUpdateConfig.remoteGateUrl + "/iOS/" + info.GetResourceVersion();
             }
-            else if(Application.platform == RuntimePlatform.OSXEditor){
+            else if(Application.platform == RuntimePlatform.OSXEditor
+                || Application.platform == RuntimePlatform.OSXPlayer){
                 productUrl = HotUpdateConfig.remoteGateUrl + "/StandaloneOSX/" + info.GetResourceVersion();
             }
             return productUrl;

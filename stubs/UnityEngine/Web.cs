@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's web requests: WWW and UnityWebRequest over file paths, file:// and http:// (done when they return).
+// Stand-in for the Unity engine's web requests: WWW and UnityWebRequest over file paths, file://, http:// and https:// (done when they return).
 using System;
 using System.Collections.Generic;
 using System.IO;
