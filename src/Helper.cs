@@ -10,7 +10,7 @@ public class Helper
     {
         try
         {
-            FileStream fs = new FileStream(file, FileMode.Open);
+            FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
             MD5 md5 = new MD5CryptoServiceProvider();
             byte[] fileMd5 = md5.ComputeHash(fs);
             fs.Close();

@@ -106,6 +106,7 @@ namespace HotUpdate
                 }
 
                 var text = uwr.downloadHandler.text;
+                uwr.Dispose();
                 return text;
             }
 
@@ -372,10 +373,12 @@ namespace HotUpdate
         }
 
         /// <summary>
-        /// Only empties the cache and does not unload the bundles.
+        /// Unloads the cached bundles with the objects loaded from them, and empties the cache.
         /// </summary>
         public static void ClearAll()
         {
+            foreach (var ab in loadedABs.Values)
+                if (ab != null) ab.Unload(true);
             loadedABs.Clear();
         }
     }

@@ -138,9 +138,16 @@ namespace UnityEngine
         private readonly Dictionary<string, byte[]> m_entries = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Object> m_assets = new Dictionary<string, Object>();
 
+        private string m_path;
+
         public static AssetBundle LoadFromFile(string path)
         {
-            var bundle = new AssetBundle { name = Path.GetFileName(path) };
+            var bundle = new AssetBundle { name = Path.GetFileName(path), m_path = Path.GetFullPath(path) };
+            if (s_loaded.Any(b => b.m_path == bundle.m_path))
+            {
+                Debug.LogError("The AssetBundle '" + path + "' can't be loaded because another AssetBundle with the same files is already loaded.");
+                return null;
+            }
             try
             {
                 using (var zip = ZipFile.OpenRead(path))
