@@ -151,7 +151,11 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
         var query = "/me/friends";
         FB.API(query, HttpMethod.GET, result => {
             // Expects JSON with a "data" list whose entries hold "id" and "name". rst is filled as
-            // id -> name, then onSuccessCallback receives 0.
+            // id -> name, then onSuccessCallback receives 0; a failed request gives it 1.
+            if (!string.IsNullOrEmpty(result.Error)) {
+                onSuccessCallback.Action(1);
+                return;
+            }
             var dictionary = (Dictionary<string, object>)Json.Deserialize(result.RawResult);
             var friendsList = (List<object>)dictionary["data"];
 
@@ -208,7 +212,7 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
                 File.WriteAllBytes(HotUpdateConfig.Instance.externalStorePath + "/fbprofile/" + id, result.Texture.EncodeToJPG());
             }
             else {
-                Debug.Log("==== failed:" + id + " " + result.RawResult + "  " + string.Format("/%s/picture?type=square&height=128&width=128", id));
+                Debug.Log("==== failed:" + id + " " + result.RawResult + "  " + string.Format("/{0}/picture?type=square&height=128&width=128", id));
                 if (m_idResMap.ContainsKey(id))
                     m_idResMap.Remove(id);
             }
@@ -242,9 +246,9 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
         var content = strContent;
         var title = strTitle;
 
-        // onScuess receives 0 when there is no error, otherwise 1 with the error text.
+        // onScuess receives 0 when the request is sent, otherwise 1 with the error text (none when cancelled).
         FB.AppRequest(content, null, null, null, null, string.Empty, title, result => {
-            if (string.IsNullOrEmpty(result.Error))
+            if (string.IsNullOrEmpty(result.Error) && !result.Cancelled)
                 onScuess.Action(0, result.Error);
             else
                 onScuess.Action(1, result.Error);

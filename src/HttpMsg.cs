@@ -69,5 +69,6 @@ public class HttpMsg : MonoBehaviour {
         yield return request.Send();
 
         Debug.Log("Status Code: " + request.responseCode + request.downloadHandler.text);
+        request.Dispose();
     }
 }

@@ -22,7 +22,7 @@ public class SpriteWhiting : MonoBehaviour {
 
     public void ChangeWhite(float vlue)
     {
-        Color newcolor = this.noramlColor * 0.8f;
+        Color newcolor = this.noramlColor * vlue;
         newcolor.a = 1;
         this.GetComponent<SpriteRenderer>().color = newcolor;
     }

@@ -125,8 +125,8 @@ public class SceneTests
         Assert.InRange(high, 1f, 1.15f);
         whiting.Stop();
         Assert.Equal(Color.white, sprite.color);
-        whiting.ChangeWhite(0);
-        Assert.Equal(new Color(0.8f, 0.8f, 0.8f, 1), sprite.color);
+        whiting.ChangeWhite(0.5f);
+        Assert.Equal(new Color(0.5f, 0.5f, 0.5f, 1), sprite.color);
     }
 
     [Fact]

@@ -232,9 +232,10 @@ public class SdkTests : IDisposable
             fb:LoginIn(h) friends = {} fb:GetFriendsPlayingThisGame(function(c) rec(c, friends['42']) end, friends) fb:GameRequest('Join me', 'Invite', function(c) rec(c) end)");
         TestGame.Frames(1);
         FB.loginError = "cancelled";
-        Lua("fb:LoginOut() fb:LoginIn(h)");
+        File.Delete(Path.Combine(m_graph, "me/friends"));
+        Lua("fb:LoginOut() fb:LoginIn(h) fb:GetFriendsPlayingThisGame(function(c) rec(c) end, {})");
         TestGame.Frames(1);
-        Assert.Equal("true 0:Ann 0 cancelled", Got());
+        Assert.Equal("true 0:Ann 0 cancelled 1", Got());
     }
 
     [Fact]

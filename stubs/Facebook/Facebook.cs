@@ -20,6 +20,7 @@ namespace Facebook.Unity
     {
         string Error { get; }
         string RawResult { get; }
+        bool Cancelled { get; }
     }
 
     public interface ILoginResult : IResult { }
@@ -35,6 +36,7 @@ namespace Facebook.Unity
     {
         public string Error { get; set; }
         public string RawResult { get; set; }
+        public bool Cancelled { get; set; }
         public Texture2D Texture { get; set; }
 
         public static Result Failed(string error)
@@ -54,6 +56,8 @@ namespace Facebook.Unity
     {
         /// <summary>The test switch: when set, logins fail with this error.</summary>
         public static string loginError;
+        /// <summary>The test switch: when set, the user cancels the app request dialog.</summary>
+        public static bool requestCancelled;
         private static readonly string s_userId = new System.Random().NextInt64(100000000000000, 999999999999999).ToString();
 
         public static bool IsInitialized { get; private set; }
@@ -115,6 +119,7 @@ namespace Facebook.Unity
             SdkCallbacks.Later(() =>
             {
                 if (!IsInitialized) callback?.Invoke(Result.Failed("FB.Init has not finished"));
+                else if (requestCancelled) callback?.Invoke(new Result { Cancelled = true, RawResult = JsonSerializer.Serialize(new { cancelled = true }) });
                 else callback?.Invoke(new Result { RawResult = JsonSerializer.Serialize(new { request = Guid.NewGuid().ToString("N"), to = to ?? new string[0] }) });
             });
         }
