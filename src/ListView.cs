@@ -500,6 +500,7 @@ public class ListView : MonoBehaviour
         itemList.Clear();
         totalSize = 0;
         SetContainerSize(0);
+        if (destroyPool) ClearPool();
     }
 
     public void ClearPool()
@@ -508,7 +509,8 @@ public class ListView : MonoBehaviour
         {
             foreach (var gameObject in pool.Value)
             {
-                GameObject.Destroy(gameObject);
+                // The template stays: CreatePrefab clones it when the pool is empty.
+                if (gameObject != prefabMap[pool.Key].model) GameObject.Destroy(gameObject);
             }
             pool.Value.Clear();
         }
@@ -517,9 +519,10 @@ public class ListView : MonoBehaviour
 
     private void OnDestroy()
     {
-        // Only pooled objects are destroyed here; rows still showing belong to the container's
-        // children.
+        // Pooled objects and the templates are destroyed here; rows still showing belong to the
+        // container's children.
         ClearPool();
+        foreach (var prefab in prefabMap.Values) GameObject.Destroy(prefab.model);
     }
 
     //更新item
@@ -563,8 +566,9 @@ public class ListView : MonoBehaviour
         if (isVertical)
         {
             float viewEnd = totalSize - viewSize;
-            // Clamped so the view never scrolls past the content's end; a negative viewEnd when
-            // content is shorter than the view makes Clamp favour that bound.
+            // Clamped so the view never scrolls past the content's end; content shorter than the
+            // view stays at 0.
+            if (viewEnd < 0) viewEnd = 0;
             pos = Mathf.Clamp(-itemList[index].startPos, 0, viewEnd);
         }
         else

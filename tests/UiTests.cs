@@ -185,7 +185,13 @@ public class UiTests
         lua.DoString("list:SetEmptyTipStrKey('nothing') list:FillContent(0)");
         Assert.Empty(Rows(content));
         Assert.Equal("text:nothing", Shown(list.transform.Find("Tip(Clone)/Text").gameObject));
+        // The pool empties but for the template, which the list fills from again; destroyed, the list takes it along.
         lua.DoString("list:Clear(true) list:ClearPool()");
+        Assert.Equal(1, GameObject.Find("Global Pool").transform.childCount);
+        lua.DoString("list:FillContent(2)");
+        Assert.Equal(new[] { "row0@0", "row1@-100" }, Rows(content));
+        UnityEngine.Object.Destroy(list.gameObject);
+        TestGame.Frames(1);
         Assert.Equal(0, GameObject.Find("Global Pool").transform.childCount);
     }
 
