@@ -51,8 +51,9 @@ public sealed class LocalHttpServer : IDisposable
         using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
         {
             store.Open(OpenFlags.ReadWrite);
-            if (trust) store.Add(X509CertificateLoader.LoadCertificate(s_certificate.RawData));
-            else store.Remove(X509CertificateLoader.LoadCertificate(s_certificate.RawData));
+            var publicPart = X509CertificateLoader.LoadCertificate(s_certificate.RawData);
+            if (trust) store.Add(publicPart);
+            else store.Remove(publicPart);
         }
     }
 
