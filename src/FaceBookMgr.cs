@@ -77,11 +77,11 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
         if (!FB.IsInitialized)
             return string.Empty;
 
-        var accessToke = AccessToken.CurrentAccessToken;
-        if (accessToke == null)
+        var accessToken = AccessToken.CurrentAccessToken;
+        if (accessToken == null)
             return string.Empty;
 
-        return accessToke.TokenString;
+        return accessToken.TokenString;
     }
 
     //获取userId
@@ -92,11 +92,11 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
         if (!FB.IsInitialized)
             return string.Empty;
 
-        var accessToke = AccessToken.CurrentAccessToken;
-        if (accessToke == null)
+        var accessToken = AccessToken.CurrentAccessToken;
+        if (accessToken == null)
             return string.Empty;
 
-        return accessToke.UserId;
+        return accessToken.UserId;
     }
 
     //返回是否已经登陆
@@ -117,7 +117,7 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
     }
 
     //登陆
-    public void LoginIn(LuaTable hander) {
+    public void LoginIn(LuaTable handler) {
         if (!effective)
             return;
 
@@ -133,13 +133,13 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
             if (FB.IsLoggedIn) {
                 var token = AccessToken.CurrentAccessToken;
 
-                var func = hander.Get<string, LuaFunction>("OnLoginSuccess");
+                var func = handler.Get<string, LuaFunction>("OnLoginSuccess");
                 if (func != null)
                     func.Action(token.UserId, token.TokenString);
             }
             else {
                 Debug.Log("User cancelled login");
-                var func = hander.Get<string, LuaFunction>("OnLoginFailed");
+                var func = handler.Get<string, LuaFunction>("OnLoginFailed");
                 if (func != null)
                     func.Action(result.Error);
             }
@@ -242,16 +242,16 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
     }
 
     /// 发送请求
-    public void GameRequest(string strContent, string strTitle, LuaFunction onScuess) {
+    public void GameRequest(string strContent, string strTitle, LuaFunction onSuccess) {
         var content = strContent;
         var title = strTitle;
 
-        // onScuess receives 0 when the request is sent, otherwise 1 with the error text (none when cancelled).
+        // onSuccess receives 0 when the request is sent, otherwise 1 with the error text (none when cancelled).
         FB.AppRequest(content, null, null, null, null, string.Empty, title, result => {
             if (string.IsNullOrEmpty(result.Error) && !result.Cancelled)
-                onScuess.Action(0, result.Error);
+                onSuccess.Action(0, result.Error);
             else
-                onScuess.Action(1, result.Error);
+                onSuccess.Action(1, result.Error);
         });
     }
 }

@@ -18,21 +18,21 @@ public class ScaleWithCamera : MonoBehaviour {
     /// </summary>
     public void UpdateAllChildScale()
     {
-        lasetScale = 0.0f;
+        lastScale = 0.0f;
     }
 
-    float lasetScale = 0.0f;
+    float lastScale = 0.0f;
 	// Update is called once per frame
 	void Update () {
         // The comparison runs against the damped value stored below, so any zoom other than 1
         // differs again next frame and the loop runs every frame.
-        if(lasetScale != TouchMgr._scale)
+        if(lastScale != TouchMgr._scale)
         {
 
-            lasetScale = TouchMgr._scale;
+            lastScale = TouchMgr._scale;
             int childCount = this.gameObject.transform.childCount;
-            lasetScale = 1 + (lasetScale - 1) * 0.6f;
-            Vector3 scl = new Vector3(lasetScale, lasetScale, 1);
+            lastScale = 1 + (lastScale - 1) * 0.6f;
+            Vector3 scl = new Vector3(lastScale, lastScale, 1);
             for (int i = 0; i < childCount; i++)
             {
                 this.gameObject.transform.GetChild(i).localScale = scl;

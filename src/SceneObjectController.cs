@@ -70,9 +70,9 @@ public class SceneObjectController : MonoBehaviour
         return sortorderMap[hashCode];
     }
 
-    public void SetSortOrder(int newOrder, bool froce = false)
+    public void SetSortOrder(int newOrder, bool force = false)
     {
-        if (order == newOrder && !froce)
+        if (order == newOrder && !force)
         {
             return;
         }

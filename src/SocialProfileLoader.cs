@@ -33,14 +33,14 @@ public class SocialProfileLoader : MonoBehaviour
     /// An empty id shows the default and stops polling. Otherwise the default stays until Update's
     /// polling finds a picture.
     /// </summary>
-    public void SetSocialProfile(Sprite defauLtSprite, string socialId)
+    public void SetSocialProfile(Sprite defaultSprite, string socialId)
     {
         m_socialId = socialId;
 
         if (string.IsNullOrEmpty(m_socialId))
         {
             m_setted = true;
-            GetComponent<Image>().overrideSprite = defauLtSprite;
+            GetComponent<Image>().overrideSprite = defaultSprite;
         }
         else
         {
@@ -52,7 +52,7 @@ public class SocialProfileLoader : MonoBehaviour
             }
             else
             {
-                GetComponent<Image>().overrideSprite = defauLtSprite;
+                GetComponent<Image>().overrideSprite = defaultSprite;
                 m_setted = false;
             }
 

@@ -20,19 +20,19 @@ public class SpriteWhiting : MonoBehaviour {
 
     private float value;
 
-    public void ChangeWhite(float vlue)
+    public void ChangeWhite(float brightness)
     {
-        Color newcolor = this.noramlColor * vlue;
+        Color newcolor = this.normalColor * brightness;
         newcolor.a = 1;
         this.GetComponent<SpriteRenderer>().color = newcolor;
     }
 
-    private Color noramlColor = Color.white;
+    private Color normalColor = Color.white;
 
     public void Stop()
     {
         this.run = false;
-        GetComponent<SpriteRenderer>().color = this.noramlColor;
+        GetComponent<SpriteRenderer>().color = this.normalColor;
     }
 
     public void Play()
@@ -71,16 +71,16 @@ public class SpriteWhiting : MonoBehaviour {
         // elsewhere.
         fastTime -= Time.deltaTime;
         
-        float valueDetla = this.add? Time.deltaTime * speed : -Time.deltaTime * speed;
+        float valueDelta = this.add? Time.deltaTime * speed : -Time.deltaTime * speed;
         if(fastTime > 0)
         {
-            valueDetla *= 4;
+            valueDelta *= 4;
         }
 
-        this.value = this.value + valueDetla;
+        this.value = this.value + valueDelta;
         // Alpha is forced back to 1 because multiplying the colour would also scale the alpha
         // channel.
-        Color color = this.noramlColor * this.value;
+        Color color = this.normalColor * this.value;
         color.a = 1;
         this.GetComponent<SpriteRenderer>().color = color;
     }

@@ -13,7 +13,7 @@ public class XiaomiLogin : MonoBehaviour
     /// The handler is static and shared by every instance. OnDestroy sets it to null, so login
     /// callbacks after that will throw.
     /// </summary>
-    static LuaTable s_loginHander;
+    static LuaTable s_loginHandler;
 
     private class StoreListener : IStoreListener
     {
@@ -61,7 +61,7 @@ public class XiaomiLogin : MonoBehaviour
         {
             Debug.Log (string.Format ("Login successful: userId {0}, userLoginToken {1}, channel {2}", userInfo.userId, userInfo.userLoginToken, userInfo.channel));
 
-            XLua.LuaFunction luaFunc = s_loginHander.Get<string, XLua.LuaFunction>("OnLoginSuccess");
+            XLua.LuaFunction luaFunc = s_loginHandler.Get<string, XLua.LuaFunction>("OnLoginSuccess");
             if(luaFunc != null)
             {
                 luaFunc.Action<string>(userInfo.userId);
@@ -91,18 +91,18 @@ public class XiaomiLogin : MonoBehaviour
 
     void OnDestroy()
     {
-        s_loginHander = null;
+        s_loginHandler = null;
     }
 
     /// <summary>
     /// Reports the device's unique identifier as the user id right away, without going through the
     /// store login.
     /// </summary>
-    public void InitLogin(LuaTable hander)
+    public void InitLogin(LuaTable handler)
     {
-        s_loginHander = hander;
+        s_loginHandler = handler;
 
-        XLua.LuaFunction luaFunc = s_loginHander.Get<string, XLua.LuaFunction>("OnLoginSuccess");
+        XLua.LuaFunction luaFunc = s_loginHandler.Get<string, XLua.LuaFunction>("OnLoginSuccess");
         if (luaFunc != null)
         {
             luaFunc.Action<string>(SystemInfo.deviceUniqueIdentifier);

@@ -28,7 +28,7 @@ namespace HotUpdate
 
         private ServerGateInfo m_serverInfo;
 
-        private List<string> m_needDonwLoadList;
+        private List<string> m_needDownLoadList;
 
         private DownLoadAssetInfo m_downLoadAssetInfo = new DownLoadAssetInfo();
         // execute hot update process:
@@ -52,7 +52,7 @@ namespace HotUpdate
             m_stop = false;
             m_callback = callback;
             m_serverInfo = null;
-            m_needDonwLoadList = new List<string>();
+            m_needDownLoadList = new List<string>();
 
             yield return CheckEngineVersion();
             if (!m_stop)
@@ -204,7 +204,7 @@ namespace HotUpdate
                 {
                     if (!item.Value.valid)
                     {
-                        m_needDonwLoadList.Add(item.Value.bundleName);
+                        m_needDownLoadList.Add(item.Value.bundleName);
                     }
                 }
             }
@@ -213,13 +213,13 @@ namespace HotUpdate
         private IEnumerator DownLoadAllNeedUpdateBundle()
         {
             // need download file list
-            List<string>.Enumerator mIter = m_needDonwLoadList.GetEnumerator();
+            List<string>.Enumerator mIter = m_needDownLoadList.GetEnumerator();
             int count = 0;
             while (!m_stop && mIter.MoveNext())
             {
                 count++;
                 if (m_callback != null)
-                    m_callback.Action<string, int, int>("downLoadFile", count, m_needDonwLoadList.Count);
+                    m_callback.Action<string, int, int>("downLoadFile", count, m_needDownLoadList.Count);
                 string url = HotUpdateConfig.Instance.GetDownLoadPathByServerInfo(m_serverInfo) + "/" + mIter.Current;
                 Debug.Log("=== DownLoadFile:" + url);
                 yield return DownLoadSingleBundle(HotUpdateConfig.Instance.GetDownLoadPathByServerInfo(m_serverInfo), mIter.Current);
