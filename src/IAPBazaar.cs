@@ -40,14 +40,14 @@ public class IAPBazaar : MonoBehaviour, IAPInterface {
 
         // Several config entries may share one productKey, so keys are deduplicated before the
         // inventory query.
-        var temp = new Dictionary<string, string>();
+        var uniqueSkus = new Dictionary<string, string>();
         aproductCfg.ForEach<int, LuaTable>((key, pInfo) => {
             var sku = pInfo.Get<string, string>("productKey");
-            if (!temp.ContainsKey(sku))
-                temp.Add(sku, sku);
+            if (!uniqueSkus.ContainsKey(sku))
+                uniqueSkus.Add(sku, sku);
         });
 
-        skuNameList = new List<string>(temp.Keys);
+        skuNameList = new List<string>(uniqueSkus.Keys);
 
         // Set before billing support is known. The inventory query starts later, in
         // billingSupportedEvent.
@@ -62,9 +62,9 @@ public class IAPBazaar : MonoBehaviour, IAPInterface {
     public void GetProductInfo(string key, LuaTable info) {
         // m_skuList is set only by queryInventorySucceededEvent. An unknown key leaves info
         // untouched.
-        foreach (var v in m_skuList)
-            if (v.ProductId.Equals(key)) {
-                info.Set("localPrice", v.Price);
+        foreach (var sku in m_skuList)
+            if (sku.ProductId.Equals(key)) {
+                info.Set("localPrice", sku.Price);
                 info.Set("isValid", true);
                 return;
             }
@@ -160,12 +160,12 @@ public class IAPBazaar : MonoBehaviour, IAPInterface {
     /// Null receipt or signature reach Lua as empty strings. Nothing is sent if
     /// OnStorePurchaseEvent is missing.
     /// </summary>
-    private void OnPurchaseEvent(string p, int eventType, int quantity, string receipt, string signature) {
+    private void OnPurchaseEvent(string productId, int eventType, int quantity, string receipt, string signature) {
         var func = m_gameIap.Get<string, LuaFunction>("OnStorePurchaseEvent");
         if (func != null) {
             if (signature == null) signature = string.Empty;
             if (receipt == null) receipt = string.Empty;
-            func.Action(m_gameIap, p, eventType, quantity, receipt, signature);
+            func.Action(m_gameIap, productId, eventType, quantity, receipt, signature);
         }
     }
 }

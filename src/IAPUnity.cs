@@ -157,10 +157,10 @@ public class IAPUnity : MonoBehaviour, IStoreListener, IAPInterface
         Debug.Log("Confirming purchase of " + key);
         m_Controller.ConfirmPendingPurchase(item);
     }
-    public void OnPurchaseFailed(Product i, PurchaseFailureReason p)
+    public void OnPurchaseFailed(Product product, PurchaseFailureReason failureReason)
     {
         int reason = 2;
-        switch (p)
+        switch (failureReason)
         {
             case PurchaseFailureReason.PurchasingUnavailable:
                 break;
@@ -182,7 +182,7 @@ public class IAPUnity : MonoBehaviour, IStoreListener, IAPInterface
         }
         
         //增加购买调用事件
-        OnPurchaseEvent(i.definition.id, reason, 1, string.Empty, string.Empty);
+        OnPurchaseEvent(product.definition.id, reason, 1, string.Empty, string.Empty);
     }
 
     public void Buy(string key)
@@ -199,17 +199,17 @@ public class IAPUnity : MonoBehaviour, IStoreListener, IAPInterface
         }
     }
 
-    private void OnPurchaseEvent(string p, int eventType, int quantity, string receipt, string signature)
+    private void OnPurchaseEvent(string productId, int eventType, int quantity, string receipt, string signature)
     {
         XLua.LuaFunction luaFunc = m_gameIap.Get<string, XLua.LuaFunction>("OnStorePurchaseEvent");
         if (null != luaFunc)
         {
-            var baseconvertConsumeInfo = string.Empty;
+            var encodedReceipt = string.Empty;
             
                 if (receipt != null)
                 {
                     var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(receipt);
-                    baseconvertConsumeInfo = System.Convert.ToBase64String(plainTextBytes);
+                    encodedReceipt = System.Convert.ToBase64String(plainTextBytes);
                 }
             
             if (signature == null)
@@ -217,7 +217,7 @@ public class IAPUnity : MonoBehaviour, IStoreListener, IAPInterface
                 signature = string.Empty;
             }
             
-            luaFunc.Action<LuaTable, string, int, int, string, string>(m_gameIap, p, eventType, quantity, baseconvertConsumeInfo, signature);
+            luaFunc.Action<LuaTable, string, int, int, string, string>(m_gameIap, productId, eventType, quantity, encodedReceipt, signature);
         }
     }
 }

@@ -15,14 +15,14 @@ public class LuaCrypt : MonoBehaviour
 
     public static void CrypyLua(string path)
     {
-        string[] t_FilePath = Directory.GetFiles(path, "*.bytes", SearchOption.AllDirectories);
-        for (int i = 0; i < t_FilePath.Length; i++)
+        string[] filePaths = Directory.GetFiles(path, "*.bytes", SearchOption.AllDirectories);
+        for (int i = 0; i < filePaths.Length; i++)
         {
-            string item = t_FilePath[i].Substring(t_FilePath[i].IndexOf("Assets", System.StringComparison.Ordinal));
-            string text = File.ReadAllText(t_FilePath[i]);
-            string text2 = LuaEncrypt(text);
-            FileStream fileStream = new FileStream(t_FilePath[i], FileMode.Open);
-            byte[] bytes = new UTF8Encoding().GetBytes(text2);
+            string assetPath = filePaths[i].Substring(filePaths[i].IndexOf("Assets", System.StringComparison.Ordinal));
+            string text = File.ReadAllText(filePaths[i]);
+            string encrypted = LuaEncrypt(text);
+            FileStream fileStream = new FileStream(filePaths[i], FileMode.Open);
+            byte[] bytes = new UTF8Encoding().GetBytes(encrypted);
             fileStream.Write(bytes, 0, bytes.Length);
             fileStream.Close();
         }
@@ -40,11 +40,11 @@ public class LuaCrypt : MonoBehaviour
 
     public static string LuaDecrypt(string data)
     {
-        byte[] array = System.Convert.FromBase64String(data);
+        byte[] bytes = System.Convert.FromBase64String(data);
         RijndaelManaged rijndaelManaged = new RijndaelManaged();
         rijndaelManaged.Key = System.Text.Encoding.UTF8.GetBytes("LUA_ENCRYPTION_KEY_PLACEHOLDER00");
         rijndaelManaged.Mode = CipherMode.ECB;
         rijndaelManaged.Padding = PaddingMode.PKCS7;
-        return System.Text.Encoding.UTF8.GetString(rijndaelManaged.CreateDecryptor().TransformFinalBlock(array, 0, array.Length));
+        return System.Text.Encoding.UTF8.GetString(rijndaelManaged.CreateDecryptor().TransformFinalBlock(bytes, 0, bytes.Length));
     }
 }

@@ -15,8 +15,8 @@ public static class PersianFixerExtension
             return str;
         }
 
-        string tashkil = str.Replace("ی", "\u064A").Replace("ک", "\u0643");
-        string fixedText = ArabicFixer.Fix(tashkil, false, transNum);
+        string arabicText = str.Replace("ی", "\u064A").Replace("ک", "\u0643");
+        string fixedText = ArabicFixer.Fix(arabicText, false, transNum);
 
         string newText = string.Empty;
         for (int i = 0; i < fixedText.Length; i++)

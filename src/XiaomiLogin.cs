@@ -36,7 +36,7 @@ public class XiaomiLogin : MonoBehaviour
             return PurchaseProcessingResult.Complete;
         }
 
-        public void OnPurchaseFailed(Product i, PurchaseFailureReason p)
+        public void OnPurchaseFailed(Product product, PurchaseFailureReason failureReason)
         {
         }
     }

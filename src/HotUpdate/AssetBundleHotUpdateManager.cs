@@ -121,9 +121,9 @@ namespace HotUpdate
                 string address = m_serverInfo.getServerAddress();
                 if (!string.IsNullOrEmpty(address))
                 {
-                    string[] address_sp = address.Split(new char[] { ':' });
+                    string[] addressParts = address.Split(new char[] { ':' });
                     if (m_callback != null)
-                        m_callback.Action<string, string, string>("redirectServerAddress", address_sp[0], address_sp[1]);
+                        m_callback.Action<string, string, string>("redirectServerAddress", addressParts[0], addressParts[1]);
                 }
 
 

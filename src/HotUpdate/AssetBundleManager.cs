@@ -315,17 +315,17 @@ namespace HotUpdate
                     //如果内部也有同样的文件名 需要清理内部的
                     //确定是有效更新之后
                     //1. 检查package目录里是否同样名字的也是AssetBundle
-                    var burnDeletePath = Path.Combine(Application.streamingAssetsPath, abName.ToLower());
+                    var packageCopyPath = Path.Combine(Application.streamingAssetsPath, abName.ToLower());
                     // Once a valid update exists, the cached package copy is unloaded with its
                     // loaded objects and dropped. The next LoadAB then opens the downloaded file
                     // instead of returning the old cached bundle.
-                    if (loadedABs.ContainsKey(burnDeletePath))
+                    if (loadedABs.ContainsKey(packageCopyPath))
                     {
                         //exist
-                        var burnDeleteAB = loadedABs[burnDeletePath];
+                        var packageCopy = loadedABs[packageCopyPath];
                         //clear ab包
-                        burnDeleteAB.Unload(true);
-                        loadedABs.Remove(burnDeletePath);
+                        packageCopy.Unload(true);
+                        loadedABs.Remove(packageCopyPath);
                     }
                     // 2. 卸载
                     abStreamingAssetsPath = Singleton<HotUpdateConfig>.Instance.externalStorePathUrl + "/autoUpdate";
