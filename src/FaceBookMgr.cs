@@ -220,7 +220,7 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
     }
 
     private System.Collections.IEnumerator loadPictureFromFile(string id) {
-        var url = "" + HotUpdateConfig.Instance.externalStorePathUrl + "/fbprofile/" + id; //本地图片地址
+        var url = HotUpdateConfig.Instance.externalStorePathUrl + "/fbprofile/" + id; //本地图片地址
         var www = new WWW(url);
         yield return www;
 
@@ -243,11 +243,8 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
 
     /// 发送请求
     public void GameRequest(string strContent, string strTitle, LuaFunction onSuccess) {
-        var content = strContent;
-        var title = strTitle;
-
         // onSuccess receives 0 when the request is sent, otherwise 1 with the error text (none when cancelled).
-        FB.AppRequest(content, null, null, null, null, string.Empty, title, result => {
+        FB.AppRequest(strContent, null, null, null, null, string.Empty, strTitle, result => {
             if (string.IsNullOrEmpty(result.Error) && !result.Cancelled)
                 onSuccess.Action(0, result.Error);
             else

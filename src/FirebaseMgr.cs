@@ -44,7 +44,6 @@ public class FirebaseMgr : MonoBehaviour, StatisticsInterface {
         Debug.Log("Set user properties.");
         // Set the user's sign up method.
         string userName = "Google";
-        userName = "Google";
         FirebaseAnalytics.SetUserProperty(FirebaseAnalytics.UserPropertySignUpMethod, userName);
         // Set the user ID.
         FirebaseAnalytics.SetUserId(udid);

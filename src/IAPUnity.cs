@@ -37,8 +37,7 @@ public class IAPUnity : MonoBehaviour, IStoreListener, IAPInterface
             builder.AddProduct(productKey, ProductType.Consumable);
         });
 
-        var value = Application.identifier;
-        validator = new CrossPlatformValidator(GooglePlayTangle.Data(), AppleTangle.Data(), UnityChannelTangle.Data(), value);
+        validator = new CrossPlatformValidator(GooglePlayTangle.Data(), AppleTangle.Data(), UnityChannelTangle.Data(), Application.identifier);
 
         UnityPurchasing.Initialize(this, builder);
     }

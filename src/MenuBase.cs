@@ -80,7 +80,7 @@ public class MenuBase : MonoBehaviour
         var funcParam = string.Empty;
         if (parmList.Length >= 2) funcParam = parmList[1];
 
-        CallFunc(parmList[0], funcParam);
+        CallFunc(funcName, funcParam);
     }
     public void Export(string exportName, GameObject node)
     {

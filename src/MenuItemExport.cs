@@ -77,7 +77,7 @@ public class MenuItemExport : MonoBehaviour {
 	                if (callback.Length >= 2) funcParam = callback[1];
 
 	                // The toggle's new state goes as a second argument after the string parameter.
-	                menu.CallFunc(callback[0], funcParam, value);
+	                menu.CallFunc(funcName, funcParam, value);
 	            });
 	        }
 	    }

@@ -48,7 +48,7 @@ public class PersianText : UIBehaviour
         predictGen.Populate(_rawText, textComp.GetGenerationSettings(textComp.rectTransform.rect.size));
         string newTxt = string.Empty;
 
-        List<UILineInfo> lstLines = predictGen.lines as List<UILineInfo>;
+        IList<UILineInfo> lstLines = predictGen.lines;
         for (int i = 0; i < lstLines.Count; i++)
         {
             if (i < lstLines.Count - 1)
@@ -68,7 +68,7 @@ public class PersianText : UIBehaviour
             }
         }
 
-        textComp.text = PersianFixerExtension.FixPersian(newTxt, transNum);
+        textComp.text = newTxt.FixPersian(transNum);
 
     }
 

@@ -9,9 +9,7 @@ public class UIAnimCamFix : MonoBehaviour
     // Use this for initialization
     void Start()
     {
-        Transform go = this.transform;
-
-        Camera camera = go.GetComponent<Camera>();
+        Camera camera = GetComponent<Camera>();
         // This camera renders into the texture instead of the screen.
         camera.targetTexture = animCamTex;
     }

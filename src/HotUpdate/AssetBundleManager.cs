@@ -44,7 +44,7 @@ namespace HotUpdate
         {
             m_useExternalStore = false;
 
-            string url = Singleton<HotUpdateConfig>.Instance.externalStorePathUrl + "/autoUpdate/version.xml";
+            string url = HotUpdateConfig.Instance.externalStorePathUrl + "/autoUpdate/version.xml";
 
             WWW www = new WWW(url);
 
@@ -70,18 +70,18 @@ namespace HotUpdate
         
             // An entry becomes valid only if its .ab file exists on disk and its id is listed in
             // the manifest.
-            string[] fileNames = Directory.GetFiles(Singleton<HotUpdateConfig>.Instance.externalStorePath + "/autoUpdate", "*.ab");
+            string[] fileNames = Directory.GetFiles(HotUpdateConfig.Instance.externalStorePath + "/autoUpdate", "*.ab");
 
             foreach (var fileName in fileNames)
             {
                 AssetBundleInfo info;
-                var id = Singleton<AssetBundleHotUpdateManager>.Instance.GetABFileId(fileName);
+                var id = AssetBundleHotUpdateManager.Instance.GetABFileId(fileName);
                 manifest.fileMap.TryGetValue(id, out info);
 
                 if (info != null)
                 {
                     info.valid = true;
-                    var path = Singleton<HotUpdateConfig>.Instance.externalStorePathUrl + "/autoUpdate/" + info.bundleName;
+                    var path = HotUpdateConfig.Instance.externalStorePathUrl + "/autoUpdate/" + info.bundleName;
 
                     info.content = path;
                 }
@@ -242,7 +242,7 @@ namespace HotUpdate
                 var path = Path.Combine(Application.streamingAssetsPath, name);
                 if (m_useExternalStore && assetBundle != null && assetBundle.valid)
                 {
-                    path = Path.Combine(Singleton<HotUpdateConfig>.Instance.externalStorePath + "/autoUpdate", name);
+                    path = Path.Combine(HotUpdateConfig.Instance.externalStorePath + "/autoUpdate", name);
                 }
 
                 if (loadedABs.ContainsKey(path))
@@ -275,8 +275,6 @@ namespace HotUpdate
         
         public static void RequestAtlas(string tag, Action<SpriteAtlas> callback)
         {
-            string path = Path.Combine(Application.streamingAssetsPath, "spriteatlas." + tag.ToLower() + ".ab");
-
             // The bundle name is lowercased but the asset is loaded by the tag as given. The
             // callback is never invoked when the bundle fails to load.
             var ab = LoadAB("spriteatlas." + tag.ToLower() + ".ab");
@@ -304,13 +302,11 @@ namespace HotUpdate
                 abName = path.Replace("/", ".") + ".ab";
             }
 
-            string abStreamingAssetsPath = Application.streamingAssetsPath;
-
             if (m_useExternalStore)
             {
                 AssetBundleInfo assetBundle;
                 manifest.fileMap.TryGetValue(abName.ToLower(), out assetBundle);
-                if (assetBundle != null && assetBundle.valid == true)
+                if (assetBundle != null && assetBundle.valid)
                 {
                     //如果内部也有同样的文件名 需要清理内部的
                     //确定是有效更新之后
@@ -327,8 +323,6 @@ namespace HotUpdate
                         packageCopy.Unload(true);
                         loadedABs.Remove(packageCopyPath);
                     }
-                    // 2. 卸载
-                    abStreamingAssetsPath = Singleton<HotUpdateConfig>.Instance.externalStorePathUrl + "/autoUpdate";
                 }
             }
             AssetBundle ab = LoadAB(abName.ToLower());
@@ -362,14 +356,12 @@ namespace HotUpdate
             }
 
             // Prefab, UIMenu and any unlisted type fall through to a GameObject load.
-            GameObject gb = ab.LoadAsset<GameObject>(tag);
-            return gb;
+            return ab.LoadAsset<GameObject>(tag);
         }
 
         public static AudioClip LoadAudioClip(string path)
         {
-            var ac = LoadABObj(path, ABRes_Type.Res_AudioClip) as AudioClip;
-            return ac;
+            return LoadABObj(path, ABRes_Type.Res_AudioClip) as AudioClip;
         }
 
         /// <summary>
