@@ -212,7 +212,7 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
                 File.WriteAllBytes(HotUpdateConfig.Instance.externalStorePath + "/fbprofile/" + id, result.Texture.EncodeToJPG());
             }
             else {
-                Debug.Log("==== failed:" + id + " " + result.RawResult + "  " + string.Format("/{0}/picture?type=square&height=128&width=128", id));
+                Debug.Log("==== failed:" + id + " " + result.RawResult + "  " + query);
                 if (m_idResMap.ContainsKey(id))
                     m_idResMap.Remove(id);
             }

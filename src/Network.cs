@@ -12,34 +12,34 @@ public class Network
 {
     private const string DllName = "networkdll";
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern IntPtr NetMsg_getInstance();
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_createNewMessage(IntPtr netMsgInstance);
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_sendMsg(IntPtr netMsgInstance);
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_loadMsg(IntPtr netMsgInstance);
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_releaseMsg(IntPtr netMsgInstance);
 
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int NetMsg_readInt(IntPtr netMsgInstance);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern uint NetMsg_readUInt(IntPtr netMsgInstance);
     /// <summary>
     /// Declared as uint although the native side reads a ushort; values fit in 0..65535.
     /// </summary>
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern uint NetMsg_readUShort(IntPtr netMsgInstance);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int NetMsg_readShort(IntPtr netMsgInstance);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern IntPtr NetMsg_readString(IntPtr msgPtr, out int sz);
 
     /// <summary>
@@ -58,66 +58,66 @@ public class Network
     /// <summary>
     /// Returns double even for a float field, so Lua receives one number type.
     /// </summary>
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern double NetMsg_readFloat(IntPtr netMsgInstance);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern double NetMsg_readDouble(IntPtr netMsgInstance);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern bool NetMsg_readBoolean(IntPtr netMsgInstance);
 
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_writeInt(IntPtr netMsgInstance, int arg);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_writeUInt(IntPtr netMsgInstance, uint arg);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_writeUShort(IntPtr netMsgInstance, ushort arg);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_writeShort(IntPtr netMsgInstance, short arg);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_writeString(IntPtr netMsgInstance, string buffer, int sz);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_writeFloat(IntPtr netMsgInstance, float arg);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_writeDouble(IntPtr netMsgInstance, double arg);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_writeBoolean(IntPtr netMsgInstance, bool arg);
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_beginStruct(IntPtr netMsgInstance);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void NetMsg_endStruct(IntPtr netMsgInstance);
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int NetMsg_getCurrentMsgSize(IntPtr netMsgInstance);
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int NetMsg_getMsgSize(IntPtr netMsgInstance);
 
 
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern bool CConnectionMgr_hasPendingMsg();
 
 
     /// <summary>
     /// Blacklisted from Lua; Lua goes through connectToServer so the callback is registered first.
     /// </summary>
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     [BlackList]
     public static extern bool CConnectionMgr_connectToServer([MarshalAs(UnmanagedType.LPStr)] string pAddr, int port, bool needEncrypt, int type,int timeoutMs);
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void CConnectionMgr_reconnectToServer(int type,int timeoutMs);
 
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void CConnectionMgr_updateNetMsg(double dt);
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void CConnectionMgr_closeConnection();
 
     
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern void CConnectionMgr_initCrypto(string seed);
 
     /// <summary>
@@ -127,7 +127,7 @@ public class Network
     public delegate void NetworkCallback(string param, int code, bool isReconnect);
 
 
-    [DllImport("networkdll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
     public static extern int SetNetworkCallback(NetworkCallback call);
     
     /// <summary>

@@ -19,7 +19,7 @@ public class SDKMgr : MonoBehaviour, IAPInterface
         }
 
         // App channel 10 uses the Bazaar store. Every other channel uses Unity IAP.
-        if(HotUpdateConfig.getAppChannel() == 10)
+        if(HotUpdateConfig.isCafeVersion())
         {
             m_iapControl = gameObject.AddComponent<IAPBazaar>();
         }

@@ -162,7 +162,7 @@ namespace HotUpdate
                 yield break;
 
             // check all backup files, matched with webserver, move these files out from download list
-			string [] fileNames = Directory.GetFiles (HotUpdateConfig.Instance.externalStorePath+ "/autoUpdate", "*.ab");
+			string [] fileNames = Directory.GetFiles (HotUpdateConfig.Instance.externalStorePath+ "/autoUpdate", "*" + HotUpdateConfig.ABExtention);
             int count = 0;
             foreach (var fileName in fileNames)
             {
@@ -246,7 +246,7 @@ namespace HotUpdate
 
         private IEnumerator InitLoadStreamFolderManifest()
         {
-            string url = HotUpdateConfig.Instance.streamingAssetPathUrl + "/version.xml";
+            string url = HotUpdateConfig.Instance.streamingAssetPathUrl + "/" + HotUpdateConfig.versionConfigFileName;
             WWW www = new WWW(url);
             yield return www;
             if (www.isDone && !string.IsNullOrEmpty(www.error))
@@ -271,7 +271,7 @@ namespace HotUpdate
 
         private IEnumerator InitLoadExternalFolderManifest()
         {
-			string url = HotUpdateConfig.Instance.externalStorePathUrl + "/autoUpdate/version.xml";
+			string url = HotUpdateConfig.Instance.externalStorePathUrl + "/autoUpdate/" + HotUpdateConfig.versionConfigFileName;
             WWW www = new WWW(url);
             yield return www;
             if (www.isDone && !string.IsNullOrEmpty(www.error))
@@ -286,7 +286,7 @@ namespace HotUpdate
         private IEnumerator InitLoadWebServerFolderManifest()
         {
             // download version xml and save it.
-            string url = HotUpdateConfig.Instance.GetDownLoadPathByServerInfo(m_serverInfo) + "/version.xml";
+            string url = HotUpdateConfig.Instance.GetDownLoadPathByServerInfo(m_serverInfo) + "/" + HotUpdateConfig.versionConfigFileName;
             WWW www = new WWW(url);
             yield return www;
             if (www.isDone && !string.IsNullOrEmpty(www.error))
@@ -299,7 +299,7 @@ namespace HotUpdate
             }
             m_webServerManifest.LoadFromString(www.text);
             if (m_webServerManifest.version > m_streamingManifest.version)
-                SaveDownloadFile("version.xml", www.bytes);
+                SaveDownloadFile(HotUpdateConfig.versionConfigFileName, www.bytes);
             www.Dispose();
         }
 

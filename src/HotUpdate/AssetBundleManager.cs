@@ -44,7 +44,7 @@ namespace HotUpdate
         {
             m_useExternalStore = false;
 
-            string url = HotUpdateConfig.Instance.externalStorePathUrl + "/autoUpdate/version.xml";
+            string url = HotUpdateConfig.Instance.externalStorePathUrl + "/autoUpdate/" + HotUpdateConfig.versionConfigFileName;
 
             WWW www = new WWW(url);
 
@@ -70,7 +70,7 @@ namespace HotUpdate
         
             // An entry becomes valid only if its .ab file exists on disk and its id is listed in
             // the manifest.
-            string[] fileNames = Directory.GetFiles(HotUpdateConfig.Instance.externalStorePath + "/autoUpdate", "*.ab");
+            string[] fileNames = Directory.GetFiles(HotUpdateConfig.Instance.externalStorePath + "/autoUpdate", "*" + HotUpdateConfig.ABExtention);
 
             foreach (var fileName in fileNames)
             {
@@ -277,7 +277,7 @@ namespace HotUpdate
         {
             // The bundle name is lowercased but the asset is loaded by the tag as given. The
             // callback is never invoked when the bundle fails to load.
-            var ab = LoadAB("spriteatlas." + tag.ToLower() + ".ab");
+            var ab = LoadAB("spriteatlas." + tag.ToLower() + HotUpdateConfig.ABExtention);
             
             if (ab != null)
             {
@@ -296,10 +296,10 @@ namespace HotUpdate
         {
             string newPath = path.Substring(0, path.LastIndexOf("/", StringComparison.Ordinal));//去掉文件名
             string tag = path.Substring(path.LastIndexOf("/", StringComparison.Ordinal) + 1);
-            string abName = newPath.Replace("/", ".") + ".ab";//目标文件
+            string abName = newPath.Replace("/", ".") + HotUpdateConfig.ABExtention;//目标文件
             if (resType == ABRes_Type.Res_Atlas || resType == ABRes_Type.Res_UIMenu)
             {
-                abName = path.Replace("/", ".") + ".ab";
+                abName = path.Replace("/", ".") + HotUpdateConfig.ABExtention;
             }
 
             if (m_useExternalStore)
