@@ -147,10 +147,10 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
     }
 
     // 获取已登录用户的好友
-    public void GetFriendsPlayingThisGame(LuaFunction onSuccessCallback, LuaTable rst) {
+    public void GetFriendsPlayingThisGame(LuaFunction onSuccessCallback, LuaTable friendNames) {
         var query = "/me/friends";
         FB.API(query, HttpMethod.GET, result => {
-            // Expects JSON with a "data" list whose entries hold "id" and "name". rst is filled as
+            // Expects JSON with a "data" list whose entries hold "id" and "name". friendNames is filled as
             // id -> name, then onSuccessCallback receives 0; a failed request gives it 1.
             if (!string.IsNullOrEmpty(result.Error)) {
                 onSuccessCallback.Action(1);
@@ -162,7 +162,7 @@ public class FaceBookMgr : MonoBehaviour, IThirdPartLogin {
             Debug.Log("/me/friends " + result.RawResult);
 
             foreach (var dict in friendsList)
-                rst.Set(((Dictionary<string, object>)dict)["id"].ToString(), ((Dictionary<string, object>)dict)["name"].ToString());
+                friendNames.Set(((Dictionary<string, object>)dict)["id"].ToString(), ((Dictionary<string, object>)dict)["name"].ToString());
 
             onSuccessCallback.Action(0);
         }, null);
