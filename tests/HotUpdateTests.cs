@@ -9,7 +9,7 @@ using HotUpdate;
 using UnityEngine;
 using UnityEngine.U2D;
 using Xunit;
-using T = HotUpdate.AssetBundleManager.ABRes_Type;
+using ResType = HotUpdate.AssetBundleManager.ABRes_Type;
 
 /// <summary>Hot update, asset bundles and HTTP against a local server; the package's files are made in StreamingAssets and removed after.</summary>
 public class HotUpdateTests : IDisposable
@@ -82,7 +82,7 @@ public class HotUpdateTests : IDisposable
         lock (TestGame.Log) return string.Join("|", TestGame.Log.Where(l => l.StartsWith(prefix)).Select(l => l.Substring(prefix.Length)));
     }
 
-    private static string Text(string path) { return ((TextAsset)AssetBundleManager.LoadABObj(path, T.Res_Text)).text; }
+    private static string Text(string path) { return ((TextAsset)AssetBundleManager.LoadABObj(path, ResType.Res_Text)).text; }
 
     [Theory]
     [InlineData(RuntimePlatform.WindowsEditor, "Android")]
@@ -202,22 +202,22 @@ public class HotUpdateTests : IDisposable
         Boot();
 
         Assert.NotNull(((GameObject)AssetBundleManager.LoadABObj("res/hero")).GetComponent<SpriteRenderer>());
-        Assert.NotNull(((GameObject)AssetBundleManager.LoadABObj("ui/Shop", T.Res_UIMenu)).transform.Find("Title").GetComponent<UnityEngine.UI.Text>());
+        Assert.NotNull(((GameObject)AssetBundleManager.LoadABObj("ui/Shop", ResType.Res_UIMenu)).transform.Find("Title").GetComponent<UnityEngine.UI.Text>());
         Assert.Equal("v1", Text("res/data"));
-        Assert.IsType<Material>(AssetBundleManager.LoadABObj("res/skin", T.Res_Mat));
-        Assert.IsType<Shader>(AssetBundleManager.LoadABObj("res/toon", T.Res_Shader));
-        Assert.IsType<Font>(AssetBundleManager.LoadABObj("res/main", T.Res_Font));
+        Assert.IsType<Material>(AssetBundleManager.LoadABObj("res/skin", ResType.Res_Mat));
+        Assert.IsType<Shader>(AssetBundleManager.LoadABObj("res/toon", ResType.Res_Shader));
+        Assert.IsType<Font>(AssetBundleManager.LoadABObj("res/main", ResType.Res_Font));
         Assert.Equal("click", AssetBundleManager.LoadAudioClip("res/click").name);
-        var icons = (SpriteAtlas)AssetBundleManager.LoadABObj("spriteatlas/Icons", T.Res_Atlas);
+        var icons = (SpriteAtlas)AssetBundleManager.LoadABObj("spriteatlas/Icons", ResType.Res_Atlas);
         Assert.Same(icons, SpriteAtlasManager.Request("Icons"));
         Assert.NotNull(icons.GetSprite("gem"));
-        var main = (SpriteAtlas)AssetBundleManager.LoadABObj("spriteatlas/Restaurant_Main", T.Res_Atlas);
+        var main = (SpriteAtlas)AssetBundleManager.LoadABObj("spriteatlas/Restaurant_Main", ResType.Res_Atlas);
         Assert.Same(main.GetSprite("chair"), AssetBundleManager.GetRestaurantSprite("chair"));
         Assert.Equal("lamp", AssetBundleManager.GetRestaurantSprite("lamp").name);
         Assert.Null(AssetBundleManager.GetRestaurantSprite("sofa"));
         Assert.Equal(4, AssetBundleManager.GetSprite("splash").rect.width);
 
-        Assert.Null(AssetBundleManager.LoadABObj("missing/x", T.Res_Text));
+        Assert.Null(AssetBundleManager.LoadABObj("missing/x", ResType.Res_Text));
         Assert.True(TestGame.Logged("Failed to load AssetBundle!"));
         Package("res.ab", Zip(("data.txt", "v2")));
         Assert.Equal("v1", Text("res/data"));

@@ -154,10 +154,10 @@ public class UiTests
         "function List.OnItemEnter(item) local t = {} item:Export(t) t.Name:GetComponent(typeof(CS.UnityEngine.UI.Text)).text = 'row' .. item.index log('enter', item.index) end\n" +
         "function List.OnItemLeave(item) log('leave', item.index) end function List.GetItemTag(item) return 'tag' .. item.index end\n";
 
-    private static string[] Rows(GameObject content, bool x = false)
+    private static string[] Rows(GameObject content, bool horizontal = false)
     {
         return content.transform.Cast<Transform>().Where(t => t.gameObject.activeSelf)
-            .Select(t => Shown(t.Find("Name").gameObject) + "@" + (int)(x ? ((RectTransform)t).anchoredPosition.x : ((RectTransform)t).anchoredPosition.y)).OrderBy(s => s).ToArray();
+            .Select(t => Shown(t.Find("Name").gameObject) + "@" + (int)(horizontal ? ((RectTransform)t).anchoredPosition.x : ((RectTransform)t).anchoredPosition.y)).OrderBy(s => s).ToArray();
     }
 
     [Fact]

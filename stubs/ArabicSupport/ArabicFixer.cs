@@ -25,11 +25,11 @@ namespace ArabicSupport
             const string counts = "12222424244444222244444444" + "4444444224";
             var letters = Enumerable.Range(0x0621, 26).Concat(Enumerable.Range(0x0641, 10)).ToArray();
             var table = new Dictionary<char, (char, int)>();
-            int form = 0xFE80;
+            int firstForm = 0xFE80;
             for (int i = 0; i < letters.Length; i++)
             {
-                table[(char)letters[i]] = ((char)form, counts[i] - '0');
-                form += counts[i] - '0';
+                table[(char)letters[i]] = ((char)firstForm, counts[i] - '0');
+                firstForm += counts[i] - '0';
             }
             // Persian letters (peh, tcheh, jeh, gaf, keheh, farsi yeh) are in Presentation Forms-A, in the same order.
             table['\u067E'] = ('\uFB56', 4);
@@ -81,15 +81,15 @@ namespace ArabicSupport
                 char c = chars[i];
                 if (IsTashkeel(c)) { sb.Append(c); continue; }
                 if (c == '\u200C') { prev = '\0'; continue; }       // the zero-width non-joiner parts letters and is dropped
-                int n = i + 1;
-                while (n < chars.Count && IsTashkeel(chars[n])) n++;
-                char next = n < chars.Count ? chars[n] : '\0';
+                int nextIndex = i + 1;
+                while (nextIndex < chars.Count && IsTashkeel(chars[nextIndex])) nextIndex++;
+                char next = nextIndex < chars.Count ? chars[nextIndex] : '\0';
                 bool joinPrev = JoinsNext(prev) && Joins(c);
                 if (c == '\u0644' && s_lamAlef.TryGetValue(next, out var ligature))
                 {
                     sb.Append((char)(ligature + (joinPrev ? 1 : 0)));
-                    for (int k = i + 1; k < n; k++) sb.Append(chars[k]);   // lam's marks stay with the ligature
-                    i = n;
+                    for (int k = i + 1; k < nextIndex; k++) sb.Append(chars[k]);   // lam's marks stay with the ligature
+                    i = nextIndex;
                     prev = next;
                     continue;
                 }

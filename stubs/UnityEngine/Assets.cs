@@ -205,7 +205,7 @@ namespace UnityEngine
             {
                 var tex = new Texture2D(0, 0) { name = name };
                 tex.LoadImage(data);
-                asset = kind == typeof(Texture2D) ? (Object)tex : Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
+                asset = kind == typeof(Texture2D) ? tex : Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
             }
             else asset = (Object)Activator.CreateInstance(kind);
             asset.name = name;

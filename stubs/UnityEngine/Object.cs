@@ -197,12 +197,12 @@ namespace UnityEngine
             map[original.transform] = copy.transform;
             foreach (var c in original.m_components.Skip(1))
             {
-                var cc = (Component)c.CloneShallow();
-                cc.gameObject = copy;
-                cc.m_destroyed = false;
-                if (cc is Behaviour b) b.m_awake = b.m_started = b.m_onEnabled = false;
-                copy.m_components.Add(cc);
-                map[c] = cc;
+                var clone = (Component)c.CloneShallow();
+                clone.gameObject = copy;
+                clone.m_destroyed = false;
+                if (clone is Behaviour b) b.m_awake = b.m_started = b.m_onEnabled = false;
+                copy.m_components.Add(clone);
+                map[c] = clone;
             }
             foreach (var child in original.transform.m_children)
                 CloneTree(child.gameObject, map).transform.SetParent(copy.transform, false);

@@ -168,7 +168,7 @@ namespace XLua
             var path = ((NamespaceRef)obj).path;
             var full = path.Length == 0 ? index.String : path + "." + index.String;
             var type = FindType(full);
-            return UserData.Create(type != null ? (object)new ClassRef(type) : new NamespaceRef(full));
+            return UserData.Create(type != null ? new ClassRef(type) : new NamespaceRef(full));
         }
 
         private static Type FindType(string fullName)
@@ -319,7 +319,7 @@ namespace XLua
 
         public static void BeginClassRegister(Type type, IntPtr L, LuaDLL.lua_CSFunction creator, int class_field_count, int static_getter_count, int static_setter_count)
         {
-            translator(L).m_registering.creator = creator;
+            TranslatorOf(L).m_registering.creator = creator;
             Stack(L).Add(new Dictionary<string, object>());
             for (int i = 0; i < 3; i++) Stack(L).Add(new Dictionary<string, LuaDLL.lua_CSFunction>());
         }
@@ -339,7 +339,7 @@ namespace XLua
             Stack(L).RemoveRange(Stack(L).Count - 4, 4);
         }
 
-        private static ObjectTranslator translator(IntPtr L) { return ObjectTranslatorPool.Instance.Find(L); }
+        private static ObjectTranslator TranslatorOf(IntPtr L) { return ObjectTranslatorPool.Instance.Find(L); }
     }
 }
 

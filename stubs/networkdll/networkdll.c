@@ -74,7 +74,7 @@ typedef struct {
     size_t pos, rend[MAX_DEPTH];      /* read position, ends of the open structs */
     int rdepth;
 } NetMsg;
-typedef struct { int code, re; char param[128]; } Event;
+typedef struct { int code, reconnect; char param[128]; } Event;
 typedef void (*NetworkCallback)(const char *param, int code, int isReconnect);
 
 static NetMsg g_msg;
@@ -87,7 +87,7 @@ static struct {
     NetworkCallback cb;
     Event ev[MAX_EVENTS];
     int ev_first, ev_count;
-} C = { .fd = -1, .key = 2166136261u };
+} g_conn = { .fd = -1, .key = 2166136261u };
 
 static int reserve(Buf *b, size_t n)
 {
@@ -121,7 +121,7 @@ static uint32_t get32(const unsigned char *p)
 
 static void xor_stream(unsigned char *p, size_t n)
 {
-    uint32_t x = C.key;
+    uint32_t x = g_conn.key;
     for (size_t i = 0; i < n; i++) {
         x ^= x << 13;
         x ^= x >> 17;
@@ -258,8 +258,8 @@ void NetMsg_endStruct(NetMsg *m)
     m = msg(m);
     if (m->writing) {
         if (m->wdepth > 0 && --m->wdepth < MAX_DEPTH) {
-            size_t o = m->wopen[m->wdepth];
-            if (m->out.len >= o + 4) set32(m->out.p + o, (uint32_t)(m->out.len - o - 4));
+            size_t start = m->wopen[m->wdepth];
+            if (m->out.len >= start + 4) set32(m->out.p + start, (uint32_t)(m->out.len - start - 4));
         }
     } else if (m->rdepth > 0 && --m->rdepth < MAX_DEPTH) {
         m->pos = m->rend[m->rdepth];
@@ -283,30 +283,30 @@ void NetMsg_loadMsg(NetMsg *m)
     m = msg(m);
     NetMsg_releaseMsg(m);
     m->writing = 0;
-    m->in = C.head;
-    if (C.head && !(C.head = C.head->next)) C.tail = NULL;
+    m->in = g_conn.head;
+    if (g_conn.head && !(g_conn.head = g_conn.head->next)) g_conn.tail = NULL;
 }
 
 /* ---- connection ---- */
 
-static void push_event(int code, int re, const char *param)
+static void push_event(int code, int reconnect, const char *param)
 {
-    if (C.ev_count == MAX_EVENTS) {
-        C.ev_first = (C.ev_first + 1) % MAX_EVENTS;
-        C.ev_count--;
+    if (g_conn.ev_count == MAX_EVENTS) {
+        g_conn.ev_first = (g_conn.ev_first + 1) % MAX_EVENTS;
+        g_conn.ev_count--;
     }
-    Event *e = &C.ev[(C.ev_first + C.ev_count++) % MAX_EVENTS];
+    Event *e = &g_conn.ev[(g_conn.ev_first + g_conn.ev_count++) % MAX_EVENTS];
     e->code = code;
-    e->re = re;
+    e->reconnect = reconnect;
     snprintf(e->param, sizeof e->param, "%s", param);
 }
 
 /* Closes the socket, dropping partial input and unsent output. */
 static void drop(void)
 {
-    if (C.fd >= 0) close(C.fd);
-    C.fd = -1;
-    C.rx.len = C.tx.len = 0;
+    if (g_conn.fd >= 0) close(g_conn.fd);
+    g_conn.fd = -1;
+    g_conn.rx.len = g_conn.tx.len = 0;
 }
 
 static void lost(const char *why)
@@ -318,8 +318,8 @@ static void lost(const char *why)
 static void flush(void)
 {
     size_t done = 0;
-    while (C.fd >= 0 && done < C.tx.len) {
-        ssize_t n = send(C.fd, C.tx.p + done, C.tx.len - done, MSG_NOSIGNAL);
+    while (g_conn.fd >= 0 && done < g_conn.tx.len) {
+        ssize_t n = send(g_conn.fd, g_conn.tx.p + done, g_conn.tx.len - done, MSG_NOSIGNAL);
         if (n > 0)
             done += (size_t)n;
         else if (n < 0 && errno == EINTR)
@@ -332,8 +332,8 @@ static void flush(void)
         }
     }
     if (done) {
-        memmove(C.tx.p, C.tx.p + done, C.tx.len - done);
-        C.tx.len -= done;
+        memmove(g_conn.tx.p, g_conn.tx.p + done, g_conn.tx.len - done);
+        g_conn.tx.len -= done;
     }
 }
 
@@ -343,13 +343,13 @@ static void receive(void)
     const char *why = NULL;
     size_t off = 0;
     while (!why) {
-        if (!reserve(&C.rx, RECV_CHUNK)) {
+        if (!reserve(&g_conn.rx, RECV_CHUNK)) {
             why = "out of memory";
             break;
         }
-        ssize_t n = recv(C.fd, C.rx.p + C.rx.len, C.rx.cap - C.rx.len, 0);
+        ssize_t n = recv(g_conn.fd, g_conn.rx.p + g_conn.rx.len, g_conn.rx.cap - g_conn.rx.len, 0);
         if (n > 0)
-            C.rx.len += (size_t)n;
+            g_conn.rx.len += (size_t)n;
         else if (n == 0)
             why = "closed by peer";
         else if (errno == EAGAIN || errno == EWOULDBLOCK)
@@ -357,29 +357,29 @@ static void receive(void)
         else if (errno != EINTR)
             why = strerror(errno);
     }
-    while (C.rx.len - off >= 4) {
-        uint32_t n = get32(C.rx.p + off);
+    while (g_conn.rx.len - off >= 4) {
+        uint32_t n = get32(g_conn.rx.p + off);
         Rx *r;
         if (n > MAX_FRAME) {
             why = "frame too large";
             break;
         }
-        if (C.rx.len - off - 4 < n) break;
+        if (g_conn.rx.len - off - 4 < n) break;
         if (!(r = malloc(sizeof *r + n))) {
             why = "out of memory";
             break;
         }
         r->next = NULL;
         r->len = n;
-        memcpy(r->data, C.rx.p + off + 4, n);
-        if (C.enc) xor_stream(r->data, n);
-        if (C.tail) C.tail->next = r; else C.head = r;
-        C.tail = r;
+        memcpy(r->data, g_conn.rx.p + off + 4, n);
+        if (g_conn.enc) xor_stream(r->data, n);
+        if (g_conn.tail) g_conn.tail->next = r; else g_conn.head = r;
+        g_conn.tail = r;
         off += 4 + (size_t)n;
     }
     if (off) {
-        memmove(C.rx.p, C.rx.p + off, C.rx.len - off);
-        C.rx.len -= off;
+        memmove(g_conn.rx.p, g_conn.rx.p + off, g_conn.rx.len - off);
+        g_conn.rx.len -= off;
     }
     if (why) lost(why);
 }
@@ -410,8 +410,8 @@ static int wait_connected(int fd, long long deadline, const char **why)
     }
 }
 
-/* Connects to C.host:C.port and queues the outcome; 1 on success. */
-static int open_conn(int re, int timeout_ms)
+/* Connects to g_conn.host:g_conn.port and queues the outcome; 1 on success. */
+static int open_conn(int reconnect, int timeout_ms)
 {
     struct addrinfo hints, *res = NULL;
     const char *why = "no address";
@@ -420,20 +420,20 @@ static int open_conn(int re, int timeout_ms)
     int rc, one = 1;
 
     drop();
-    while (C.head) {
-        Rx *r = C.head;
-        C.head = r->next;
+    while (g_conn.head) {
+        Rx *r = g_conn.head;
+        g_conn.head = r->next;
         free(r);
     }
-    C.tail = NULL;
+    g_conn.tail = NULL;
     memset(&hints, 0, sizeof hints);
     hints.ai_socktype = SOCK_STREAM;
-    snprintf(port, sizeof port, "%d", C.port);
-    if (C.port < 1 || C.port > 65535)
+    snprintf(port, sizeof port, "%d", g_conn.port);
+    if (g_conn.port < 1 || g_conn.port > 65535)
         why = "bad port";
-    else if (C.host[0] && (rc = getaddrinfo(C.host, port, &hints, &res)) != 0)
+    else if (g_conn.host[0] && (rc = getaddrinfo(g_conn.host, port, &hints, &res)) != 0)
         why = gai_strerror(rc);
-    for (struct addrinfo *ai = res; ai && C.fd < 0; ai = ai->ai_next) {
+    for (struct addrinfo *ai = res; ai && g_conn.fd < 0; ai = ai->ai_next) {
         int fd = socket(ai->ai_family, ai->ai_socktype, ai->ai_protocol), ok;
         if (fd < 0) {
             why = strerror(errno);
@@ -445,25 +445,25 @@ static int open_conn(int re, int timeout_ms)
             why = strerror(errno);
         else if (!ok)
             ok = wait_connected(fd, deadline, &why);
-        if (ok) C.fd = fd; else close(fd);
+        if (ok) g_conn.fd = fd; else close(fd);
     }
     if (res) freeaddrinfo(res);
-    if (C.fd < 0) {
-        push_event(EV_CONNECT_FAILED, re, why);
+    if (g_conn.fd < 0) {
+        push_event(EV_CONNECT_FAILED, reconnect, why);
         return 0;
     }
-    setsockopt(C.fd, IPPROTO_TCP, TCP_NODELAY, &one, sizeof one);
-    snprintf(name, sizeof name, strchr(C.host, ':') ? "[%s]:%d" : "%s:%d", C.host, C.port);
-    push_event(EV_CONNECTED, re, name);
+    setsockopt(g_conn.fd, IPPROTO_TCP, TCP_NODELAY, &one, sizeof one);
+    snprintf(name, sizeof name, strchr(g_conn.host, ':') ? "[%s]:%d" : "%s:%d", g_conn.host, g_conn.port);
+    push_event(EV_CONNECTED, reconnect, name);
     return 1;
 }
 
 int CConnectionMgr_connectToServer(const char *addr, int port, int needEncrypt, int type, int timeoutMs)
 {
     (void)type;
-    snprintf(C.host, sizeof C.host, "%s", addr ? addr : "");
-    C.port = port;
-    C.enc = needEncrypt != 0;
+    snprintf(g_conn.host, sizeof g_conn.host, "%s", addr ? addr : "");
+    g_conn.port = port;
+    g_conn.enc = needEncrypt != 0;
     return open_conn(0, timeoutMs);
 }
 
@@ -475,19 +475,19 @@ void CConnectionMgr_reconnectToServer(int type, int timeoutMs)
 
 void CConnectionMgr_closeConnection(void) { drop(); }
 
-int CConnectionMgr_hasPendingMsg(void) { return C.head != NULL; }
+int CConnectionMgr_hasPendingMsg(void) { return g_conn.head != NULL; }
 
 void CConnectionMgr_initCrypto(const char *seed)
 {
     uint32_t h = 2166136261u;
     for (const unsigned char *s = (const unsigned char *)(seed ? seed : ""); *s; s++)
         h = (h ^ *s) * 16777619u;
-    C.key = h ? h : 2654435769u;
+    g_conn.key = h ? h : 2654435769u;
 }
 
 int SetNetworkCallback(NetworkCallback cb)
 {
-    C.cb = cb;
+    g_conn.cb = cb;
     return 0;
 }
 
@@ -498,10 +498,10 @@ void NetMsg_sendMsg(NetMsg *m)
     m = msg(m);
     m->writing = 0;
     n = m->out.len;
-    if (C.fd < 0 || n > MAX_FRAME || !(p = append(&C.tx, n + 4))) return;
+    if (g_conn.fd < 0 || n > MAX_FRAME || !(p = append(&g_conn.tx, n + 4))) return;
     set32(p, (uint32_t)n);
     if (n) memcpy(p + 4, m->out.p, n);
-    if (C.enc) xor_stream(p + 4, n);
+    if (g_conn.enc) xor_stream(p + 4, n);
     flush();
 }
 
@@ -510,11 +510,11 @@ void CConnectionMgr_updateNetMsg(double dt)
 {
     (void)dt;
     flush();
-    if (C.fd >= 0) receive();
-    for (int n = C.ev_count; n > 0 && C.ev_count > 0; n--) {
-        Event e = C.ev[C.ev_first];
-        C.ev_first = (C.ev_first + 1) % MAX_EVENTS;
-        C.ev_count--;
-        if (C.cb) C.cb(e.param, e.code, e.re);
+    if (g_conn.fd >= 0) receive();
+    for (int n = g_conn.ev_count; n > 0 && g_conn.ev_count > 0; n--) {
+        Event e = g_conn.ev[g_conn.ev_first];
+        g_conn.ev_first = (g_conn.ev_first + 1) % MAX_EVENTS;
+        g_conn.ev_count--;
+        if (g_conn.cb) g_conn.cb(e.param, e.code, e.reconnect);
     }
 }
